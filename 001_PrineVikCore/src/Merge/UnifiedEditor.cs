@@ -1,0 +1,3 @@
+using PrineVik.Core.Model;
+
+namespace PrineVik.Core.Merge;

@@ -1,0 +1,10 @@
+namespace PrineVik.Core.Settings;
+
+public enum XmlCompareType
+{
+    /// <summary>
+    /// Whether XML is compared as text or parsed.
+    /// </summary>
+    Text,
+    Parsed,
+}

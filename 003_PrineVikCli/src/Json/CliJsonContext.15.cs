@@ -1,0 +1,27 @@
+using System.Text.Json.Serialization;
+using PrineVik.Core.Reporting;
+
+namespace PrineVik.Cli.Json;
+
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    WriteIndented = true,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
+    UseStringEnumConverter = true,
+    MaxDepth = 1024)]
+[JsonSerializable(typeof(ErrorEnvelope))]
+[JsonSerializable(typeof(InfoResult))]
+[JsonSerializable(typeof(ListResult))]
+[JsonSerializable(typeof(ValidateResult))]
+[JsonSerializable(typeof(ExportResult))]
+[JsonSerializable(typeof(HelpResult))]
+[JsonSerializable(typeof(TokensResult))]
+[JsonSerializable(typeof(CompareResult))]
+[JsonSerializable(typeof(CompareLibraryResult))]
+[JsonSerializable(typeof(MergeResultDto))]
+[JsonSerializable(typeof(ReportResultDto))]
+[JsonSerializable(typeof(SchemaListResult))]
+[JsonSerializable(typeof(CheckResult))]
+public sealed partial class CliJsonContext : JsonSerializerContext
+{
+}

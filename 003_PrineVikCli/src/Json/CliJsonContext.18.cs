@@ -1,0 +1,28 @@
+namespace PrineVik.Cli.Json;
+
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+using PrineVik.Cli.Json;
+
+/// <summary>
+/// Source-generated <see cref="JsonSerializerContext"/> for AOT-safe JSON
+/// rendering of the CLI's structured output envelopes.
+/// </summary>
+[JsonSourceGenerationOptions(MaxDepth=1024, WriteIndented=true, PropertyNamingPolicy=JsonKnownNamingPolicy.CamelCase, UseStringEnumConverter=true, DefaultIgnoreCondition=JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(ErrorEnvelope))]
+[JsonSerializable(typeof(InfoResult))]
+[JsonSerializable(typeof(ListResult))]
+[JsonSerializable(typeof(ValidateResult))]
+[JsonSerializable(typeof(ExportResult))]
+[JsonSerializable(typeof(HelpResult))]
+[JsonSerializable(typeof(TokensResult))]
+[JsonSerializable(typeof(CompareResult))]
+[JsonSerializable(typeof(CompareLibraryResult))]
+[JsonSerializable(typeof(MergeResultDto))]
+[JsonSerializable(typeof(ReportResultDto))]
+[JsonSerializable(typeof(SchemaListResult))]
+[JsonSerializable(typeof(CheckResult))]
+public sealed partial class CliJsonContext : JsonSerializerContext
+{
+}

@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace PrineVik.Cli.Json;
+
+[JsonSourceGenerationOptions(MaxDepth = 1024, UseStringEnumConverter = true, WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull, PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(ErrorEnvelope))]
+[JsonSerializable(typeof(InfoResult))]
+[JsonSerializable(typeof(ListResult))]
+[JsonSerializable(typeof(ValidateResult))]
+[JsonSerializable(typeof(ExportResult))]
+[JsonSerializable(typeof(HelpResult))]
+[JsonSerializable(typeof(TokensResult))]
+[JsonSerializable(typeof(CompareResult))]
+[JsonSerializable(typeof(CompareLibraryResult))]
+[JsonSerializable(typeof(MergeResultDto))]
+[JsonSerializable(typeof(ReportResultDto))]
+[JsonSerializable(typeof(SchemaListResult))]
+[JsonSerializable(typeof(CheckResult))]
+public sealed partial class CliJsonContext : JsonSerializerContext;

@@ -1,0 +1,15 @@
+namespace PrineVik.App.ViewModels;
+
+/// <summary>
+/// Where a change stands among all changes and among the changes of its item, such as 1 of 3.
+/// </summary>
+public interface IHasChangePosition
+{
+    /// <summary>
+    /// Ordinals count from 1, as in "1 of 3", and are measured against the matching total.
+    /// </summary>
+    int ChangeOrdinal { get; }
+    int ChangeTotal { get; }
+    int WithinItemOrdinal { get; }
+    int WithinItemTotal { get; }
+}
