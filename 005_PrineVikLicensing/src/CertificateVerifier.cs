@@ -46,7 +46,7 @@ public sealed partial class CertificateVerifier
         _clock = clock;
     }
 
-    /// <summary>Checks an activated machine's certificate. <paramref name="fingerprint"/> is this computer's, freshly read by <see cref="MachineFile"/>.</summary>
+    /// <summary>Checks an activated machine's certificate. <paramref name="fingerprint"/> is this computer's, freshly read by <see cref="MachineFingerprint.ForCurrentMachine"/>.</summary>
     public CertificateCheck VerifyMachineFile(string certificate, string fingerprint)
     {
         ArgumentNullException.ThrowIfNull(certificate);
@@ -202,19 +202,19 @@ public sealed partial class CertificateVerifier
         }
 
         var details = new LicenceDetails(
-            LicenceId: id,
-            Key: key,
-            Owner: Text(attrs, "name") ?? string.Empty,
-            Kind: KindOf(entitlements),
-            Beta: entitlements.Contains("BETA"),
-            Expiry: Time(attrs, "expiry"),
-            Suspended: attrs.TryGetProperty("suspended", out var s) && s.ValueKind is JsonValueKind.True,
-            Status: Text(attrs, "status") ?? string.Empty,
-            MachineId: machineId,
+            licenceId: id,
+            key: key,
+            holder: Text(attrs, "name") ?? string.Empty,
+            kind: KindOf(entitlements),
+            betaChannel: entitlements.Contains("BETA"),
+            expiry: Time(attrs, "expiry"),
+            suspended: attrs.TryGetProperty("suspended", out var s) && s.ValueKind is JsonValueKind.True,
+            status: Text(attrs, "status") ?? string.Empty,
+            machineId: machineId,
             machineName,
-            Issued: Time(meta, "issued") ?? throw new FormatException("A certificate names no issue date."),
-            ValidUntil: ValidUntil(meta, machineFile),
-            Contact: Contact(attrs));
+            issued: Time(meta, "issued") ?? throw new FormatException("A certificate names no issue date."),
+            validUntil: ValidUntil(meta, machineFile),
+            contact: Contact(attrs));
 
         return new(account, product, fingerprint, details);
     }

@@ -547,7 +547,7 @@ public sealed partial class LicenceService
 
          // The record is marked as sent only when the service confirms it, so any other outcome is
          // retried on a later call.
-         if (outcome == ApprovalOutcome.Done)
+         if (outcome == ApprovalOutcome.Recorded)
             _store.WriteApproval(approval, details.LicenceId, cancel);
 
          return outcome;

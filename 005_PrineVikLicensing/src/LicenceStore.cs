@@ -148,7 +148,7 @@ public sealed class LicenceStore
     }
 
     /// <summary>
-    /// The terms approval previously written, with the certificate it was recorded against when the file names one.
+    /// The terms approval previously written, with the licence id it was recorded for when the file names one.
     /// </summary>
     /// <remarks>
     /// Null when there is none or it cannot be read. A file without the <c>recordedFor</c> field reads with a null binding.
@@ -181,11 +181,11 @@ public sealed class LicenceStore
 
     /// <summary>Writes the terms approval; overwrites any previous one.</summary>
     /// <param name="approval">What was approved, and when.</param>
-    /// <param name="recordedFor">
-    /// The certificate text these terms were recorded against, or <c>null</c> when there was none.
+    /// <param name="licenceId">
+    /// The licence the service recorded these terms for, or <c>null</c> when they are not recorded yet.
     /// </param>
     /// <param name="cancel">The request's cancellation.</param>
-    internal void WriteApproval(TermsApproval approval, string? recordedFor, CancellationToken cancel = default)
+    internal void WriteApproval(TermsApproval approval, string? licenceId, CancellationToken cancel = default)
     {
         ArgumentNullException.ThrowIfNull(approval);
 
@@ -198,9 +198,9 @@ public sealed class LicenceStore
             // machine's offset.
             json.WriteString("acceptedAt", approval.AcceptedAt.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture));
             json.WriteString("approvedAt", approval.ApprovedAt.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture));
-            if (recordedFor != null)
+            if (licenceId != null)
             {
-                json.WriteString("recordedFor", recordedFor);
+                json.WriteString("recordedFor", licenceId);
             }
             json.WriteEndObject();
         }

@@ -85,7 +85,7 @@ public sealed class LicenceDetails
 }
 
 /// <summary>The result of an activation attempt, decided by what was observed rather than by any flag.</summary>
-/// <param name="Other">Set only for <see cref="ActivationOutcome.Blocked"/> — the seat it could not take.</param>
+/// <param name="Other">Set only for <see cref="ActivationOutcome.ActiveElsewhere"/> — the seat it could not take.</param>
 /// <param name="Detail">Optional human-oriented expansion. Never used to drive logic.</param>
 public sealed record ActivationResult(
     ActivationOutcome Outcome,

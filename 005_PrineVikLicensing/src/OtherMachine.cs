@@ -5,6 +5,6 @@ namespace PrineVik.Licensing;
 /// </summary>
 public sealed record OtherMachine(
     string Id,
-    string Label,
+    string? Label,
     DateTimeOffset Activated,
     DateTimeOffset? LastVerified);

@@ -434,7 +434,9 @@ namespace PrineVik.Licensing {
         ClockDiffers,
         Unreachable,
         /// <summary>Withheld; software updates require a current licence.</summary>
-        NotLicensed
+        NotLicensed,
+        /// <summary>The beta channel was asked for without a beta licence; nothing is offered there.</summary>
+        BetaUnavailable
     }
 
     /// <summary>What the server said about a support upload.</summary>

@@ -42,6 +42,8 @@ public enum FileSetNoteKind
     SourceControlCopy,
     /// <summary>An entry cannot be read whole, so it is listed as modified without being compared.</summary>
     UnreadableEntry,
+    /// <summary>A set holds several differing entries for one name, so none of them was paired.</summary>
+    EntryWithConflictingDuplicates,
 }
 
 /// <summary>
@@ -283,6 +285,7 @@ public static class FileSetNoteText
         FileSetNoteKind.CompiledSetAside => "compiled-set-aside",
         FileSetNoteKind.SourceControlCopy => "source-control-copy",
         FileSetNoteKind.UnreadableEntry => "unreadable-entry",
+        FileSetNoteKind.EntryWithConflictingDuplicates => "entry-with-conflicting-duplicates",
         _ => throw new ArgumentOutOfRangeException(nameof(kind)),
     };
 
@@ -318,6 +321,8 @@ public static class FileSetNoteText
                 $"{note.Name} is PowerBuilder's source-control copy of the libraries, and was not walked into from the folder above it.",
             FileSetNoteKind.UnreadableEntry =>
                 $"{note.Name} on the {side} side cannot be read whole ({note.Detail}), so it is listed as modified without being compared.",
+            FileSetNoteKind.EntryWithConflictingDuplicates =>
+                $"{count} differing entries on the {side} side are named {note.Name}, so none of them was paired.",
             _ => throw new ArgumentOutOfRangeException(nameof(note)),
         };
     }

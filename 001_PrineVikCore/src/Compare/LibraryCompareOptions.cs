@@ -3,36 +3,6 @@ using PrineVik.Core.Parsing;
 namespace PrineVik.Core.Compare;
 
 /// <summary>
-/// How each object's content is derived for comparison.
-/// </summary>
-public enum ObjectCompareMode
-{
-    /// <summary>
-    /// Each object's source is parsed before it is compared.
-    /// </summary>
-    Parsed,
-    /// <summary>
-    /// Each object's source text is compared as it is.
-    /// </summary>
-    ByteExact,
-}
-
-/// <summary>
-/// How a compared file is divided into comparable entries before diffing.
-/// </summary>
-public enum CompareGranularity
-{
-    /// <summary>
-    /// One entry per source file.
-    /// </summary>
-    PerFile,
-    /// <summary>
-    /// One entry per object.
-    /// </summary>
-    PerObject,
-}
-
-/// <summary>
 /// The options a library comparison runs with.
 /// </summary>
 public sealed record LibraryCompareOptions

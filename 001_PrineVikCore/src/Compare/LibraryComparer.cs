@@ -51,7 +51,7 @@ public static class LibraryComparer
             var changed = HasChanged(old, o!, @new, n!, options);
             results.Add(new EntryComparison(
                 $"{o!.Name} → {n!.Name}", o.Name, n.Name,
-                changed ? ChangeStatus.RenamedModified : ChangeStatus.Renamed,
+                changed ? ChangeStatus.RenamedModified : ChangeStatus.RenamedUnchanged,
                 n.TypeLabel, o.PayloadLength, n.PayloadLength,
                 o.Modified, n.Modified));
         }

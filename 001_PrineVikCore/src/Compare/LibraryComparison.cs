@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PrineVik.Core.Diff;
 using PrineVik.Core.Model;
-using PrineVik.Core.Reader;
 namespace PrineVik.Core.Compare;
 /// <summary>One row of the directory listing compare.</summary>
 public sealed record EntryComparison(
@@ -18,7 +17,7 @@ public sealed record EntryComparison(
     DateTimeOffset? NewModified)
 {
     /// <summary>True when the entry pairs an old name with a different new name (renamed, with or without content changes).</summary>
-    public bool IsRenamedPair => Status is ChangeStatus.Renamed or ChangeStatus.RenamedUnchanged;
+    public bool IsRenamedPair => Status is ChangeStatus.RenamedModified or ChangeStatus.RenamedUnchanged;
 }
 /// <summary>Asks the caller to produce content for an object that exists under exactly one version (a rename candidate).</summary>
 public sealed record RenamePairRequest(string? Old, string? New, bool OldFound, bool NewFound)

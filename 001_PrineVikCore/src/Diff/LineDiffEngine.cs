@@ -80,12 +80,12 @@ public static class LineDiffEngine
         DiffOptions options)
         => new(
             LineChangeKind.Unchanged,
-            OldNumber: oldIndex + 1,
-            NewNumber: newIndex + 1,
+            OldLine: oldIndex + 1,
+            NewLine: newIndex + 1,
             OldText: oldLines[oldIndex],
             NewText: newLines[newIndex],
-            OldHighlights: [],
-            NewHighlights: [])
+            OldRanges: [],
+            NewRanges: [])
         {
             Excluded = (options.IgnoreWhitespace || options.IgnoreCase)
                 && !string.Equals(oldLines[oldIndex], newLines[newIndex], StringComparison.Ordinal),

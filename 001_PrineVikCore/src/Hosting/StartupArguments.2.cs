@@ -12,6 +12,9 @@ namespace PrineVik.Core.Hosting;
 /// </remarks>
 public enum StartupMode
 {
+    /// <summary>No <c>-Mode</c> was given; the arguments decide.</summary>
+    None,
+
     /// <summary>Host startup that opens the comparison studio.</summary>
     Studio,
 
@@ -46,3 +49,8 @@ public enum StartupProblem
     /// </remarks>
     FolderInThreeWay,
 }
+
+/// <summary>One invalid start-up argument.</summary>
+/// <param name="Argument">The switch as typed, such as <c>-Mode</c> or <c>@file</c>.</param>
+/// <param name="Value">The offending value or path, when there is one.</param>
+public sealed record StartupError(StartupProblem Problem, string Argument, string? Value);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PrineVik.Core.Model;
 using PrineVik.Core.Parsing;
 using PrineVik.Core.Pbl;
 using PrineVik.Core.Selection;

@@ -36,8 +36,8 @@ public static class ChangeBlocks
 			if (!inRun) { return; }
 
 			// A run with no old lines is a pure addition and one with no new lines a pure
-			// deletion; for example 2 old and 0 new gives DelDel.
-			var kind = runOld == 0 ? ChangeStatus.AddAdd : runNew == 0 ? ChangeStatus.DelDel : ChangeStatus.Changed;
+			// deletion; for example 2 old and 0 new gives Deleted.
+			var kind = runOld == 0 ? ChangeStatus.New : runNew == 0 ? ChangeStatus.Deleted : ChangeStatus.Modified;
 			var oldSpan = new LineSpan(runOldStart, runOld);
 			var newSpan = new LineSpan(runNewStart, runNew);
 			blocks.Add(new ChangeBlock(
@@ -55,7 +55,7 @@ public static class ChangeBlocks
 
 		foreach (var row in node.Diff.Rows)
 		{
-			if (row.Kind is ChangeKind.Unchanged)
+			if (row.Kind is LineChangeKind.Unchanged)
 			{
 				// Close any open run before this row moves the positions, so the block's spans
 				// stop at the last change row.
@@ -97,7 +97,7 @@ public static class ChangeBlocks
 		// Of gives.
 		for (var i = 0; i <= rowIndex; i++)
 		{
-			var change = rows[i].Kind is not ChangeKind.Unchanged;
+			var change = rows[i].Kind is not LineChangeKind.Unchanged;
 			if (change && !inRun) { ordinal++; }
 			inRun = change;
 		}

@@ -198,7 +198,7 @@ public static class Diff3
         var merged = new Diff3Result(result, conflicts);
         // Once any conflict has been resolved by the caller, the source choices are dropped and
         // left empty, because some of the result no longer comes from either file.
-        merged.SourceChoices = conflictResolved ? new() : choices ?? new();
+        merged = merged with { SourceChoices = conflictResolved ? new() : choices ?? new() };
         return merged;
     }
 

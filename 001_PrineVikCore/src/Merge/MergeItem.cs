@@ -100,16 +100,16 @@ public sealed class MergeItem
                     return MergeState.Unchanged;
                 anyOld = below.Exists(i => !i.IsUntouched);
                 // A hand-edited child counts as touched for "any" but never as fully old, so
-                // typing below always yields Mixed or the new-side state, never Removed, Restored
-                // or OldText.
+                // typing below always yields Mixed or the new-side state, never NewRemoved,
+                // DeletedRestored or ModifiedRestored.
                 allOld = below.TrueForAll(i => !i.IsHandEdited && System.Array.TrueForAll(i._history.Current.TakeOld, x => x));
             }
 
             return EffectiveStatus switch
             {
-                ChangeStatus.New => allOld ? MergeState.Removed : anyOld ? MergeState.Mixed : MergeState.Included,
-                ChangeStatus.Deleted => allOld ? MergeState.Restored : anyOld ? MergeState.Mixed : MergeState.Deleted,
-                ChangeStatus.Modified => allOld ? MergeState.OldText : anyOld ? MergeState.Mixed : MergeState.NewText,
+                ChangeStatus.New => allOld ? MergeState.NewRemoved : anyOld ? MergeState.Mixed : MergeState.New,
+                ChangeStatus.Deleted => allOld ? MergeState.DeletedRestored : anyOld ? MergeState.Mixed : MergeState.Deleted,
+                ChangeStatus.Modified => allOld ? MergeState.ModifiedRestored : anyOld ? MergeState.Mixed : MergeState.Modified,
                 _ => MergeState.Unchanged
             };
         }
@@ -213,9 +213,9 @@ public sealed class MergeItem
         var takeOld = _history.Current.TakeOld[index];
         return block.Status switch
         {
-            ChangeStatus.New => takeOld ? MergeState.Removed : MergeState.Included,
-            ChangeStatus.Deleted => takeOld ? MergeState.Restored : MergeState.Deleted,
-            _ => takeOld ? MergeState.OldText : MergeState.NewText
+            ChangeStatus.New => takeOld ? MergeState.NewRemoved : MergeState.New,
+            ChangeStatus.Deleted => takeOld ? MergeState.DeletedRestored : MergeState.Deleted,
+            _ => takeOld ? MergeState.ModifiedRestored : MergeState.Modified
         };
     }
 
@@ -386,7 +386,7 @@ public sealed class MergeItem
         var changed = false;
         foreach (var row in _node.Diff.Rows)
         {
-            if (row.Kind == DiffRowKind.Equal)
+            if (row.Kind == LineChangeKind.Unchanged)
             {
                 changed = false;
                 // Rows carry a one-based line number into the new text when they have one;

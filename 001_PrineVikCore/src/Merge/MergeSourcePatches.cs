@@ -14,7 +14,7 @@ internal static class MergeSourcePatches
            (node.Kind == NodeKind.TextBlock && string.Equals(node.Key, "content", StringComparison.Ordinal));
 
     public static bool HasOwnLines(HierarchyNode node)
-        => node.Kind is NodeKind.IniSection or NodeKind.DptLine or NodeKind.XmlElement or
+        => node.Kind is NodeKind.IniSection or NodeKind.DptLine or NodeKind.Element or
                            NodeKind.DptsCommand or NodeKind.SraW or NodeKind.WindowHeader or
                            NodeKind.ProgressSection ||
            (node.Kind == NodeKind.TextBlock && node.Key.StartsWith("statement:", StringComparison.Ordinal));

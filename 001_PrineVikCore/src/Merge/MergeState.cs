@@ -21,4 +21,7 @@ public enum MergeState
     Deleted,
     DeletedRestored,
     Edited,
+
+    /// <summary>Some of the item's changes were taken and some put back.</summary>
+    Mixed,
 }

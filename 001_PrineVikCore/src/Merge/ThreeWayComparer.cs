@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using PrineVik.Core.Compare;
 using PrineVik.Core.Diff;
 using PrineVik.Core.Model;
+using CompareOptions = PrineVik.Core.Compare.CompareOptions;
 
 namespace PrineVik.Core.Merge;
 
@@ -127,7 +128,7 @@ public static class ThreeWayComparer
             {
                 var action = _actions[index];
 
-                if( action.NodeKind is not ( NodeKind.Column or NodeKind.SelectColumn ) )
+                if( action.NodeKind is not NodeKind.TableColumn )
                 {
                     continue;
                 }

@@ -490,7 +490,7 @@ public sealed class ThreeWayMergeSession
             return MergeState.Edited;
         }
 
-        if (action.Kind == MergeKind.Unchanged)
+        if (action.Kind == MergeActionKind.Unchanged)
         {
             return MergeState.Unchanged;
         }
@@ -625,7 +625,7 @@ public sealed class ThreeWayMergeSession
         {
             // The source spans no longer line up with the text that was read,
             // so the merged content goes in whole.
-            return DocumentWriter.Write(Emit(lines), document.Source.NewLine, forceTerminator: true);
+            return DocumentWriter.Write(Emit(lines), document.Source.NewLine, blankLineBetweenNodes: true);
         }
 
         var fragments = new List<MergedFragment>();
@@ -700,7 +700,7 @@ public sealed class ThreeWayMergeSession
                     action.BaseNode.SourceStartLine,
                     action.BaseNode.SourceEndLine,
                     content,
-                    replaced: replaced) with
+                    changed: replaced) with
                 {
                     Original = action.BaseNode.Lines
                 });

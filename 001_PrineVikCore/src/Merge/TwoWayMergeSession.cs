@@ -123,7 +123,7 @@ public sealed class TwoWayMergeSession
         // so a control that is put back in a create script counts as present.
         CheckReferences(lines, warnings);
 
-        return new MergeResult(Write(lines), Saved: true, warnings, [])
+        return new MergeResult(Write(lines), Clean: true, warnings, [])
         {
             // The encoding and byte order mark of the newer source are carried over; a file that
             // is not a PowerBuilder object keeps its encoding as it is.
@@ -380,7 +380,7 @@ public sealed class TwoWayMergeSession
     {
         // A control counts as present only when a type definition under it still has lines after
         // the merge. An empty result, for example after RemoveNew, counts as absent.
-        return control.Children.Any(static i => i.Kind == NodeKind.TypeDefinition && lines[i].Count > 0);
+        return control.Children.Any(i => i.Kind == NodeKind.TypeDefinition && lines[i].Count > 0);
     }
 
     private void CheckDeclaration(
@@ -442,7 +442,7 @@ public sealed class TwoWayMergeSession
             // merged object no longer contains.
             if (!IsScript(item.Kind)
                 || lines[item].Count == 0
-                || item.State is not (MergeState.ModifiedRestored or MergeState.AddedRestored or MergeState.Instantiated))
+                || item.State is not (MergeState.ModifiedRestored or MergeState.DeletedRestored or MergeState.Mixed))
             {
                 continue;
             }
@@ -488,7 +488,7 @@ public sealed class TwoWayMergeSession
 
     private static bool IsRoutine(NodeKind kind) => kind is NodeKind.Event or NodeKind.Function;
 
-    private static bool IsScript(NodeKind kind) => kind is NodeKind.Script or NodeKind.Event or NodeKind.Function or NodeKind.OtherScript;
+    private static bool IsScript(NodeKind kind) => kind is NodeKind.OnScript or NodeKind.Event or NodeKind.Function;
 
     /// <summary>
     /// For example, "event:ue_open(int a)" gives "ue_open". A key with no colon or no bracket is
@@ -511,7 +511,7 @@ public sealed class TwoWayMergeSession
         var node = new HierarchyNode(item.Kind, item.Name, item.Key)
         {
             Signature = item.NewSignature ?? item.OldSignature,
-            XmlSpan = item.Kind == NodeKind.Object ? item.Node.New?.XmlSpan ?? item.Node.Old?.XmlSpan : null,
+            XmlSpan = item.Kind == NodeKind.Root ? item.Node.New?.XmlSpan ?? item.Node.Old?.XmlSpan : null,
         };
 
         node.AddLines(lines[item]);

@@ -707,7 +707,7 @@ public static class MergedSourceWriter
     {
         // Only fragments from the original claim lines; inserted fragments have no original
         // position and are placed by Insertions.
-        bool Claims(MergedFragment f) => f.Kind == MergedFragmentKind.Original;
+        bool Claims(MergedFragment f) => f.Kind == MergedFragmentKind.Located;
 
         var changed = new List<(MergedFragment Fragment, int Start, int End)>();
         for (var index = 0; index < fragments.Count; index++)
@@ -1118,7 +1118,7 @@ public static class MergedSourceWriter
     {
         // The widest member starting on the line is taken, so its first row is the opener. Members
         // ending on the same line are not openers.
-        if (members.Where(m => m.Kind == MergedFragmentKind.Original
+        if (members.Where(m => m.Kind == MergedFragmentKind.Located
                 && m.StartLine == line && m.EndLine > m.StartLine)
             .OrderByDescending(m => m.EndLine).FirstOrDefault() is not { } member)
         {

@@ -53,4 +53,18 @@ public enum NodeKind
     Target,
     ProjectReference,
     Application,
+
+    // Kinds the merge treats specially; no parser here produces them yet.
+    AttributeContainer,
+    CommandStatement,
+    DptLine,
+    DptsCommand,
+    ExternalFunction,
+    ForwardPrototype,
+    FunctionDeclaration,
+    Graph,
+    ProgressSection,
+    SraW,
+    TestEdit,
+    WindowHeader,
 }

@@ -16,7 +16,7 @@ public static class BuildFileFormat
     /// Leading and trailing whitespace is dropped. When <paramref name="tildeEscapes"/> is set, a
     /// <c>~</c> inside quotes escapes the character after it, so an escaped quote does not close the run.
     /// </remarks>
-    internal static string CollapseWhitespaceOutsideQuotes(string text, bool tildeEscapes)
+    internal static string CollapseWhitespaceOutsideQuotes(string text, bool tildeEscapes = false)
     {
         // Capacity is the input length because collapsing and trimming never make the output
         // longer than the input.

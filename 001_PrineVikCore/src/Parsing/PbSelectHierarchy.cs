@@ -30,8 +30,7 @@ internal static class PbSelectHierarchy
         if (select is not { Name: var name } || !string.Equals(name, "PBSELECT", StringComparison.OrdinalIgnoreCase))
             return null;
         // A copy is made so that replacing Calls leaves the parsed call unchanged.
-        var semantic = select with { };
-        semantic.Calls = [.. select.Calls.Concat(calls.Skip(1))];
+        var semantic = select with { Calls = [.. select.Calls.Concat(calls.Skip(1))] };
         return semantic;
     }
 
@@ -247,7 +246,7 @@ public static class SourceLines
         var builder = new System.Text.StringBuilder(line.Length);
         foreach (var token in tokens)
         {
-            if (token.Class == Syntax.TokenClass.Trivia)
+            if (token.Class == Syntax.TokenClass.Whitespace)
             {
                 // Leading trivia adds no space; each later trivia token becomes one space, so runs
                 // of blanks collapse.

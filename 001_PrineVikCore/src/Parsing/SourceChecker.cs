@@ -1,6 +1,7 @@
 using PrineVik.Core.Compare;
 using PrineVik.Core.Hosting;
 using PrineVik.Core.Model;
+using PrineVik.Core.Syntax;
 
 namespace PrineVik.Core.Parsing;
 
@@ -127,6 +128,6 @@ public static class SourceChecker
             return false;
         }
 
-        return FileTypeDetector.FromExtension(extension) != KnownFileType.Unknown;
+        return FileTypeDetector.FromExtension(extension) != PbFileType.Unknown;
     }
 }

@@ -34,11 +34,11 @@ public sealed class FreeMap
     {
         ArgumentNullException.ThrowIfNull(container);
         var map = new FreeMap(container.Flavour, container.ContainerStart);
-        var buffer = new byte[PblFormat.DataBlockSize];
+        var buffer = new byte[PblFormat.BlockSize];
         var seen = new HashSet<long>();
         // A chain longer than its own file can describe only arises from corruption,
         // and without this bound one such file walks this loop until we run out of memory.
-        var maxLength = (container.FileLength - container.ContainerStart + PblFormat.DataBlockSize - 1) / PblFormat.DataBlockSize / 4032 + 1;
+        var maxLength = (container.FileLength - container.ContainerStart + PblFormat.BlockSize - 1) / PblFormat.BlockSize / 4032 + 1;
 
         var offset = container.FreeListHead;
         while (offset != 0)
@@ -51,14 +51,14 @@ public sealed class FreeMap
             if (!buffer.AsSpan(0, 4).SequenceEqual(PblFormat.SigFree)) throw new PblException("Bad FRE* signature.", offset);
             map._bitmapBlockOffsets.Add(offset);
             // The first 8 bytes hold the signature and the next-block offset; the rest are bits.
-            for (var i = 0; i < PblFormat.DataBlockSize - 8; i++)
+            for (var i = 0; i < PblFormat.BlockSize - 8; i++)
             {
                 var b = buffer[8 + i];
                 for (var bit = 7; bit >= 0; bit--)
                     map._used.Add((b & (1 << bit)) != 0);
             }
             // A next offset of zero ends the chain.
-            offset = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(4));
+            offset = container.Rebase(BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(4)));
         }
         if (map._used.Count == 0) throw new PblException("Free bitmap chain is empty.");
         return map;

@@ -12,5 +12,5 @@ public sealed record LibraryVerificationNote(LibraryVerificationNoteKind Kind, s
     public string? Input { get; init; }
 
     /// <summary>True when this note means the library was not examined at all.</summary>
-    public bool LeavesLibrariesUnverified => Kind is LibraryVerificationNoteKind.NotPbl or LibraryVerificationNoteKind.Unreadable or LibraryVerificationNoteKind.Unverified;
+    public bool LeavesLibrariesUnverified => Kind is LibraryVerificationNoteKind.UnreadableFolder or LibraryVerificationNoteKind.MissingList or LibraryVerificationNoteKind.UnreadableList;
 }

@@ -157,6 +157,9 @@ public static partial class LibraryVerifier
             _ => null,
         };
 
+    /// <summary>Whether the path is an existing library list.</summary>
+    private static bool ListsLibraries(string path) => ListKindOf(path) is not null && File.Exists(path);
+
     /// <summary>Expands one path into the libraries it stands for.</summary>
     /// <remarks>
     /// A folder is searched to the bottom for the files that name a library. A list that exists is

@@ -331,7 +331,7 @@ public static class PblValidator
             payload += fragment;
             // The next-block pointer sits at byte 4 and the fragment length at byte 8; a next
             // pointer of zero ends the chain.
-            offset = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(4));
+            offset = container.Rebase(BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(4)));
         }
 
         // The sum of fragments is compared with the declared length only for a chain walked to its

@@ -121,9 +121,7 @@ public sealed class PdfReportWriter : IReportWriter
                         "/CIDSystemInfo << /Registry (Adobe) /Ordering (Identity) /Supplement 0 >> " +
                         $"/FontDescriptor 6 0 R /CIDToGIDMap 8 0 R /W [{font.Widths}] >>");
             BeginObject(FormattableString.Invariant(
-                $"<< /Type /FontDescriptor /FontName /PRINEVIK+SarasaMonoSC-Regular /Flags 5 /FontBBox [{font.Bounds}] " +
-                $"/ItalicAngle 0 /Ascent {font.Ascent} /Descent {font.Descent} /CapHeight {font.Ascent} " +
-                "/StemV 80 /FontFile2 7 0 R >>"));
+                $"<< /Type /FontDescriptor /FontName /PRINEVIK+SarasaMonoSC-Regular /Flags 5 /FontBBox [{font.Bounds}] /ItalicAngle 0 /Ascent {font.Ascent} /Descent {font.Descent} /CapHeight {font.Ascent} /StemV 80 /FontFile2 7 0 R >>"));
             BeginBinaryObject(font.FontBytes, $" /Length1 {font.FontBytes.Length}");
             BeginBinaryObject(font.CidToGid);
             BeginBinaryObject(Encoding.ASCII.GetBytes(font.ToUnicode));

@@ -97,7 +97,7 @@ public static class ReportBuilder
             string[] noteColumns = NoteColumns;
             ReportTable noteTable = new(noteColumns, [.. comparison.Notes.Select(n =>
                 new ReportTableRow([
-                    n.Side == CompareSide.Old ? "Old" : "New",
+                    n.Side == ComparisonSide.Old ? "Old" : "New",
                     n.Name,
                     FileSetNoteText.Describe(n)], null))]);
             sections.Add(new ReportSection("Notes", null, null, noteTable, []));

@@ -25,7 +25,7 @@ public sealed record ReportDiffLine(
 }
 
 /// <summary>A captioned piece of a diff body.</summary>
-public sealed record ReportDiffBlock(string Caption, IReadOnlyList<ReportDiffLine> Lines);
+public sealed record ReportDiffBlock(string? Caption, IReadOnlyList<ReportDiffLine> Lines);
 
 /// <summary>
 /// A group of report content under a heading. <paramref name="Table"/> is null for a section without a table;

@@ -13,7 +13,7 @@ namespace PrineVik.Core.Reporting;
 /// them in escapes. The document's style names flow straight through, so no
 /// renderer re-derives which lines are headings and which are code.
 /// </remarks>
-internal sealed record ReportTextLine(ReportTextStyle Style, string Text, string? Colour);
+internal sealed record ReportTextLine(ReportTextStyle Style, string Text, string? Colour = null);
 
 /// <summary>
 /// Lays a <see cref="ReportDocument"/> out as text lines, for the renderers whose
@@ -108,7 +108,7 @@ internal static class ReportTextLayout
 
         foreach (ReportTableRow row in table.Rows)
         {
-            lines.Add(new(ReportTextStyle.TableRow, Join(row.Cells, widths),
+            lines.Add(new(ReportTextStyle.TableCell, Join(row.Cells, widths),
                 row.Status is { } status ? palette.ForStatus(status) : null));
         }
     }

@@ -1,5 +1,3 @@
-using PrineVik.Core.Syntax.JavaScript;
-
 namespace PrineVik.Core.Syntax;
 
 // What can span a line break. The payload beyond these three flags belongs to
@@ -24,4 +22,9 @@ public struct TokenizerState
     public static TokenizerState Initial => default;
 
     internal JavaScriptTemplateState JavaScriptTemplate;
+
+    /// <summary>
+    /// The quote of a string left open at the end of a line ('`' for JavaScript template text); '\0' when none is.
+    /// </summary>
+    internal char OpenQuote;
 }

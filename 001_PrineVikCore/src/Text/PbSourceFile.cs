@@ -132,7 +132,7 @@ public static class PbSourceFile
         ArgumentNullException.ThrowIfNull(text);
 
         // Every encoding but the two UTF-8 ones takes the UTF-16 path.
-        if (sourceEncoding is not (PbTextEncoding.Utf8 or PbTextEncoding.Utf8Escape))
+        if (sourceEncoding is not (PbTextEncoding.Utf8 or PbTextEncoding.Utf8Bom))
             return FromMergedText(text);
 
         if (text.Length > 0 && text[0] == ByteOrderMarkChar)
@@ -164,7 +164,7 @@ public static class PbSourceFile
         ArgumentNullException.ThrowIfNull(text);
 
         // The two labels that mean Windows-1252.
-        if (sourceEncoding is PbTextEncoding.Windows1252 or PbTextEncoding.HexAscii)
+        if (sourceEncoding is PbTextEncoding.Ansi or PbTextEncoding.HexAscii)
             return PbEncodings.Windows1252.GetBytes(text);
 
         if (sourceEncoding == PbTextEncoding.Utf16Le)

@@ -331,7 +331,7 @@ public sealed class ChangePalette
     /// BuildSyntax gives it the classic table.
     /// </summary>
     private static SyntaxTheme Resolve(SyntaxTheme theme, bool isDark) =>
-        theme == SyntaxTheme.System ? (isDark ? SyntaxTheme.Dark : SyntaxTheme.Light) : theme;
+        theme == SyntaxTheme.FollowApplication ? (isDark ? SyntaxTheme.Dark : SyntaxTheme.Light) : theme;
 
     /// <summary>The syntax colours of a theme before any the person has chosen.</summary>
     private static Dictionary<TokenClass, Rgb> BuildSyntax(SyntaxTheme theme) => theme switch

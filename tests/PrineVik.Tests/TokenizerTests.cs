@@ -1,0 +1,118 @@
+using PrineVik.Core.Text;
+using PrineVik.Core.Model;
+using PrineVik.Core.Parsing;
+using PrineVik.Core.Syntax;
+using static PrineVik.Core.Syntax.TokenClass;
+
+namespace PrineVik.Tests;
+
+public class TokenizerTests
+{
+    // The significant tokens of each line as (class, text), the state carried from line to line.
+    static (TokenClass, string)[][] Lex(ITokenizer tokenizer, params string[] lines)
+    {
+        var all = tokenizer.TokenizeAll(lines);
+        return [.. all.Select((tokens, n) => tokens.Significant().Select(t => (t.Class, t.Text(lines[n]))).ToArray())];
+    }
+
+    [Fact]
+    public void RegistryNamesPickTheirOwnTokenizer()
+    {
+        foreach (var name in ParserRegistry.LanguageNames)
+            Assert.Equal(name, ParserRegistry.TokenizerByName(name)!.Language);
+    }
+
+    [Fact]
+    public void PlainTextSplitsWordsAndPunctuation()
+    {
+        var state = TokenizerState.Initial;
+        var tokens = PlainTextTokenizer.Instance.Tokenize("ab_1, c", ref state);
+        Assert.Equal([new(Text, 0, 4), new(Punctuation, 4, 1), new(Whitespace, 5, 1), new(Text, 6, 1)], tokens);
+    }
+
+    [Fact]
+    public void IniReadsSectionsKeysAndComments()
+    {
+        var lines = Lex(IniTokenizer.Instance, "; note", " [Main] ", "key = a=b ", "loose words");
+        Assert.Equal([(Comment, "; note")], lines[0]);
+        Assert.Equal([(Punctuation, "["), (Keyword, "Main"), (Punctuation, "]")], lines[1]);
+        Assert.Equal([(Attribute, "key"), (Operator, "="), (AttributeValue, "a=b")], lines[2]);
+        Assert.Equal([(TokenClass.Text, "loose words")], lines[3]);
+    }
+
+    [Fact]
+    public void DataWindowReadsAttributesAndCarriesAnOpenString()
+    {
+        var lines = Lex(DataWindowTokenizer.Instance,
+            "text(band=header x=12 text=\"a ~\"b~\"\" font.face='Arial')",
+            "table(retrieve=\"SELECT a",
+            "  FROM t\" update=\"t\")",
+            "release 12.5;");
+        Assert.Equal(
+            [(Keyword, "text"), (Punctuation, "("), (Attribute, "band"), (Operator, "="), (AttributeValue, "header"),
+             (Attribute, "x"), (Operator, "="), (Number, "12"), (Attribute, "text"), (Operator, "="), (TokenClass.String, "\"a ~\"b~\"\""),
+             (Attribute, "font.face"), (Operator, "="), (TokenClass.String, "'Arial'"), (Punctuation, ")")],
+            lines[0]);
+        Assert.Equal((TokenClass.String, "\"SELECT a"), lines[1][^1]);
+        Assert.Equal([(TokenClass.String, "  FROM t\""), (Attribute, "update"), (Operator, "="), (TokenClass.String, "\"t\""), (Punctuation, ")")], lines[2]);
+        Assert.Equal([(Keyword, "release"), (Number, "12.5"), (Punctuation, ";")], lines[3]);
+    }
+
+    [Fact]
+    public void JavaScriptReadsRegexDivisionAndComments()
+    {
+        var lines = Lex(JavaScriptTokenizer.Instance,
+            "let r = /a[/]b/g, q = x / 2; o.delete(1) /* c",
+            "d */ return 'it\\'s' // end");
+        Assert.Equal(
+            [(Keyword, "let"), (Identifier, "r"), (Operator, "="), (TokenClass.String, "/a[/]b/g"), (Punctuation, ","),
+             (Identifier, "q"), (Operator, "="), (Identifier, "x"), (Operator, "/"), (Number, "2"), (Punctuation, ";"),
+             (Identifier, "o"), (Punctuation, "."), (Identifier, "delete"), (Punctuation, "("), (Number, "1"), (Punctuation, ")"),
+             (Comment, "/* c")],
+            lines[0]);
+        Assert.Equal([(Comment, "d */"), (Keyword, "return"), (TokenClass.String, "'it\\'s'"), (Comment, "// end")], lines[1]);
+    }
+
+    [Fact]
+    public void JavaScriptTemplateLiteralSpansLinesWithNestedExpressions()
+    {
+        var lines = Lex(JavaScriptTokenizer.Instance,
+            "f = `a ${ {k: `b${x}`}.k } c",
+            "d ${y}` / 2");
+        Assert.Equal(
+            [(Identifier, "f"), (Operator, "="), (TokenClass.String, "`a ${"), (Punctuation, "{"), (Identifier, "k"), (Punctuation, ":"),
+             (TokenClass.String, "`b${"), (Identifier, "x"), (TokenClass.String, "}`"), (Punctuation, "}"), (Punctuation, "."),
+             (Identifier, "k"), (TokenClass.String, "} c")],
+            lines[0]);
+        Assert.Equal([(TokenClass.String, "d ${"), (Identifier, "y"), (TokenClass.String, "}`"), (Operator, "/"), (Number, "2")], lines[1]);
+    }
+
+    [Fact]
+    public void RegistryParsesDataWindowAndIniIntoSections()
+    {
+        var srd = ParserRegistry.Parse(Source(
+            "release 12.5;",
+            "datawindow(units=0 color=1073741824 )",
+            "header(height=76 color=\"536870912\" )",
+            "detail(height=80 )",
+            "table(column=(type=char(20) name=emp_name dbname=\"employee.emp_name\" )",
+            " retrieve=\"PBSELECT( VERSION(400) TABLE(NAME=~\"employee~\" ) COLUMN(NAME=~\"employee.emp_name~\")) \" )",
+            "column(band=detail id=1 x=\"5\" name=emp_name )",
+            "text(band=header text=\"Emp Name\" Name=emp_name_t )"), PbFileType.DataWindow);
+        Assert.False(srd.UsedFallback);
+        Assert.Same(DataWindowTokenizer.Instance, srd.Tokenizer);
+        Assert.Equal(["dwproperties", "group:bands", "table"], srd.Root.Children.Select(c => c.Key).Take(3).Where(k => k != "dwoverview"));
+        var header = Assert.Single(srd.Root.DescendantsAndSelf(), n => n.Key == "band:header");
+        Assert.Equal(["object:emp_name_t"], header.Children.Single().Children.Select(c => c.Key));
+        Assert.Contains(srd.Root.DescendantsAndSelf(), n => n.Key == "column:emp_name");
+        // Attribute names fold to lower case; the quoted text keeps its own.
+        Assert.Contains(header.Children.Single().Children.Single().CompareLines, l => l.Contains("name = emp_name_t"));
+
+        var ini = ParserRegistry.Parse(Source("; top", "[B]", "x=1", "[A]", "y=2"), PbFileType.Ini);
+        Assert.Same(IniTokenizer.Instance, ini.Tokenizer);
+        Assert.Equal(["section:", "section:a", "section:b"], ini.Root.Children.Select(c => c.Key));
+        Assert.Equal(["[A]", "y=2"], ini.Root.Children[1].Lines);
+    }
+
+    static SourceText Source(params string[] lines) => SourceText.FromString(string.Join("\n", lines), PbTextEncoding.Utf8);
+}
