@@ -31,7 +31,7 @@ public sealed class CliTool
     /// Optional name of the peer tool that holds the commands listed in
     /// <see cref="CommandsElsewhere"/>; used in the unknown-command hint.
     /// </summary>
-    public string? ElsewhereTool { get; }
+    public string? ElsewhereTool { get; init; }
 
     /// <summary>
     /// Optional pre-dispatch veto. Returning non-null aborts the command
@@ -64,14 +64,14 @@ public sealed class CliTool
     public required IReadOnlySet<string> Schemas { get; init; }
 
     /// <summary>The report footer.</summary>
-    public PrineVik.Core.Reporting.ReportFooter Footer { get; }
+    public PrineVik.Core.Reporting.ReportFooter? Footer { get; init; }
 
     /// <summary>
     /// Commands that live in the peer tool <see cref="ElsewhereTool"/>;
     /// naming one here is still an unknown command, with a hint pointing at
     /// the peer.
     /// </summary>
-    public IReadOnlyList<string> CommandsElsewhere { get; } = [];
+    public IReadOnlyList<string> CommandsElsewhere { get; init; } = [];
 
     /// <summary>Find a command by name (case-insensitive).</summary>
     public CommandDto? Find(string name) =>

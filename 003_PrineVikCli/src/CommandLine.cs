@@ -1,10 +1,7 @@
 using PrineVik.Cli.CommandLine;
 using PrineVik.Cli.Commands;
 using PrineVik.Cli.Output;
-using PrineVik.Core.Check;
-using PrineVik.Core.Format;
 using PrineVik.Core.Hosting;
-using PrineVik.Core.Parity;
 using PrineVik.Core.Reporting;
 
 namespace PrineVik.Cli;

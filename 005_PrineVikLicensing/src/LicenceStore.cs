@@ -286,7 +286,9 @@ public sealed class LicenceStore
             {
                 // When the token can be cancelled, the wait also wakes on cancellation; index 0
                 // means the mutex was taken, and a timeout or cancel wakeup leaves held false.
-                held = !cancel.IsCancellationRequested && (cancel.CanBeCanceled
+                // Only Windows waits on a named mutex together with another handle; elsewhere the
+                // wait is the patience alone.
+                held = !cancel.IsCancellationRequested && (cancel.CanBeCanceled && OperatingSystem.IsWindows()
                     ? WaitHandle.WaitAny(new WaitHandle[] { mutex, cancel.WaitHandle }, ActivationLockPatience) == 0
                     : mutex.WaitOne(ActivationLockPatience));
             }

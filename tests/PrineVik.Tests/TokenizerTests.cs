@@ -1,7 +1,8 @@
-using PrineVik.Core.Text;
+using PrineVik.Core.Diff;
 using PrineVik.Core.Model;
 using PrineVik.Core.Parsing;
 using PrineVik.Core.Syntax;
+using PrineVik.Core.Text;
 using static PrineVik.Core.Syntax.TokenClass;
 
 namespace PrineVik.Tests;
@@ -23,11 +24,15 @@ public class TokenizerTests
     }
 
     [Fact]
-    public void PlainTextSplitsWordsAndPunctuation()
+    public void PlainTextGivesTheInlineDiffWholeWords()
     {
         var state = TokenizerState.Initial;
         var tokens = PlainTextTokenizer.Instance.Tokenize("ab_1, c", ref state);
         Assert.Equal([new(Text, 0, 4), new(Punctuation, 4, 1), new(Whitespace, 5, 1), new(Text, 6, 1)], tokens);
+
+        // The line diff falls back to the plain-text tokenizer: only the changed word is marked.
+        var row = Assert.Single(LineDiffEngine.Diff(["total = sum(a, b);"], ["total = sum(a, bc);"]).Rows);
+        Assert.Equal([new TextRange(15, 2)], row.NewRanges);
     }
 
     [Fact]
@@ -36,7 +41,7 @@ public class TokenizerTests
         var lines = Lex(IniTokenizer.Instance, "; note", " [Main] ", "key = a=b ", "loose words");
         Assert.Equal([(Comment, "; note")], lines[0]);
         Assert.Equal([(Punctuation, "["), (Keyword, "Main"), (Punctuation, "]")], lines[1]);
-        Assert.Equal([(Attribute, "key"), (Operator, "="), (AttributeValue, "a=b")], lines[2]);
+        Assert.Equal([(TokenClass.Attribute, "key"), (Operator, "="), (AttributeValue, "a=b")], lines[2]);
         Assert.Equal([(TokenClass.Text, "loose words")], lines[3]);
     }
 
@@ -49,12 +54,12 @@ public class TokenizerTests
             "  FROM t\" update=\"t\")",
             "release 12.5;");
         Assert.Equal(
-            [(Keyword, "text"), (Punctuation, "("), (Attribute, "band"), (Operator, "="), (AttributeValue, "header"),
-             (Attribute, "x"), (Operator, "="), (Number, "12"), (Attribute, "text"), (Operator, "="), (TokenClass.String, "\"a ~\"b~\"\""),
-             (Attribute, "font.face"), (Operator, "="), (TokenClass.String, "'Arial'"), (Punctuation, ")")],
+            [(Keyword, "text"), (Punctuation, "("), (TokenClass.Attribute, "band"), (Operator, "="), (AttributeValue, "header"),
+             (TokenClass.Attribute, "x"), (Operator, "="), (Number, "12"), (TokenClass.Attribute, "text"), (Operator, "="), (TokenClass.String, "\"a ~\"b~\"\""),
+             (TokenClass.Attribute, "font.face"), (Operator, "="), (TokenClass.String, "'Arial'"), (Punctuation, ")")],
             lines[0]);
         Assert.Equal((TokenClass.String, "\"SELECT a"), lines[1][^1]);
-        Assert.Equal([(TokenClass.String, "  FROM t\""), (Attribute, "update"), (Operator, "="), (TokenClass.String, "\"t\""), (Punctuation, ")")], lines[2]);
+        Assert.Equal([(TokenClass.String, "  FROM t\""), (TokenClass.Attribute, "update"), (Operator, "="), (TokenClass.String, "\"t\""), (Punctuation, ")")], lines[2]);
         Assert.Equal([(Keyword, "release"), (Number, "12.5"), (Punctuation, ";")], lines[3]);
     }
 
@@ -91,22 +96,21 @@ public class TokenizerTests
     public void RegistryParsesDataWindowAndIniIntoSections()
     {
         var srd = ParserRegistry.Parse(Source(
-            "release 12.5;",
+            "$PBExportHeader$d_emp.srd",
+            "RELEASE 12.5;",
             "datawindow(units=0 color=1073741824 )",
             "header(height=76 color=\"536870912\" )",
-            "detail(height=80 )",
             "table(column=(type=char(20) name=emp_name dbname=\"employee.emp_name\" )",
             " retrieve=\"PBSELECT( VERSION(400) TABLE(NAME=~\"employee~\" ) COLUMN(NAME=~\"employee.emp_name~\")) \" )",
-            "column(band=detail id=1 x=\"5\" name=emp_name )",
-            "text(band=header text=\"Emp Name\" Name=emp_name_t )"), PbFileType.DataWindow);
+            "text(band=header text=\"Emp Name\" name=emp_name_t )"), PbFileType.DataWindow);
         Assert.False(srd.UsedFallback);
         Assert.Same(DataWindowTokenizer.Instance, srd.Tokenizer);
-        Assert.Equal(["dwproperties", "group:bands", "table"], srd.Root.Children.Select(c => c.Key).Take(3).Where(k => k != "dwoverview"));
-        var header = Assert.Single(srd.Root.DescendantsAndSelf(), n => n.Key == "band:header");
-        Assert.Equal(["object:emp_name_t"], header.Children.Single().Children.Select(c => c.Key));
-        Assert.Contains(srd.Root.DescendantsAndSelf(), n => n.Key == "column:emp_name");
-        // Attribute names fold to lower case; the quoted text keeps its own.
-        Assert.Contains(header.Children.Single().Children.Single().CompareLines, l => l.Contains("name = emp_name_t"));
+        Assert.Equal(["exportheader", "keyfeatures", "dwproperties", "group:bands", "table"], srd.Root.Children.Select(c => c.Key));
+        var nodes = srd.Root.DescendantsAndSelf().ToList();
+        Assert.Equal(["object:emp_name_t"], nodes.Single(n => n.Key == "band:header").Children.Single(c => !c.IsSemanticDetail).Children.Select(c => c.Key));
+        Assert.Contains(nodes, n => n.Key == "column:emp_name");
+        // The keyword's case is folded through the tokenizer.
+        Assert.Equal(["release 12.5;"], nodes.Single(n => n.Key == "property:release").CompareLines);
 
         var ini = ParserRegistry.Parse(Source("; top", "[B]", "x=1", "[A]", "y=2"), PbFileType.Ini);
         Assert.Same(IniTokenizer.Instance, ini.Tokenizer);

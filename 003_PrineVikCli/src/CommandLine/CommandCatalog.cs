@@ -51,7 +51,7 @@ public static class CommandCatalog
         tool + " export <container>[!<glob>] [entry...]",
         [
             new PositionalDto("container", Required: true),
-            new PositionalDto("entry", Required: false, Variadic: true),
+            new PositionalDto("entry", Required: false, Repeated: true),
         ],
         [
             new OptionDto("--out-dir", "Directory to write files into. Default: current directory.", TakesValue: true, Default: ".", Aliases: ["-d"], ValueName: "<dir>"),
@@ -65,7 +65,7 @@ public static class CommandCatalog
         tool + " extract <container>[!<glob>] [entry...]",
         [
             new PositionalDto("container", Required: true),
-            new PositionalDto("entry", Required: false, Variadic: true),
+            new PositionalDto("entry", Required: false, Repeated: true),
         ],
         [
             new OptionDto("--out-dir", "Directory to write files into. Default: current directory.", TakesValue: true, Default: ".", Aliases: ["-d"], ValueName: "<dir>"),
@@ -77,7 +77,7 @@ public static class CommandCatalog
         "validate",
         "Check libraries for damage: files, folders, workspaces, targets, Solutions or projects.",
         tool + " validate <path>...",
-        [new PositionalDto("path", Required: true, Variadic: true)],
+        [new PositionalDto("path", Required: true, Repeated: true)],
         [
             new OptionDto("--no-chains", "Skip walking every entry's data chain."),
             new OptionDto("--no-bitmap", "Skip cross-checking the free bitmap."),
@@ -172,7 +172,7 @@ public static class CommandCatalog
         options.AddRange(NoiseOptions);
 
         // The summary line is chosen by count alone: a list the same length as AllReportKinds is
-        // taken as the full set. A subset such as s_summaryReport (2 of 5) gets the "summary
+        // taken as the full set. A subset such as SummaryReportKinds (2 of 5) gets the "summary
         // comparison" wording.
         var summary = kinds.Count == AllReportKinds.Count
             ? "Render a comparison as a report: PDF, HTML, CSV, JSON, RTF or Markdown."
@@ -193,7 +193,7 @@ public static class CommandCatalog
         "check",
         "Report sources left broken — conflict markers, unclosed blocks, unreadable formats — never their text.",
         tool + " check <path>...",
-        [new PositionalDto("path", Required: true, Variadic: true)]);
+        [new PositionalDto("path", Required: true, Repeated: true)]);
 
     public static CommandDto Parse(string tool) => new(
         "parse",
@@ -375,7 +375,7 @@ public static class CommandCatalog
     /// These are the summary kinds; a tool that offers only these passes this list as kinds to
     /// Report.
     /// </summary>
-    private static readonly IReadOnlyList<string> s_summaryReport = ["summary", "summary-changes"];
+    public static IReadOnlyList<string> SummaryReportKinds { get; } = ["summary", "summary-changes"];
 
     public static IReadOnlyList<string> ReportFormats { get; } =
         ["pdf", "html", "csv", "json", "rtf", "markdown"];

@@ -4,6 +4,7 @@ using PrineVik.Core;
 using PrineVik.Core.Compare;
 using PrineVik.Core.Diff;
 using PrineVik.Core.Parsing;
+using CompareOptions = PrineVik.Core.Compare.CompareOptions;
 
 namespace PrineVik.Cli.Commands;
 

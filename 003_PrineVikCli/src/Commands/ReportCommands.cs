@@ -2,11 +2,8 @@ using PrineVik.Cli.CommandLine;
 using PrineVik.Cli.Json;
 using PrineVik.Cli.Output;
 using PrineVik.Core.Compare;
-using PrineVik.Core.Diffing;
 using PrineVik.Core.Reporting;
-using PrineVik.Core.Scripting;
 using PrineVik.Core.Settings;
-using PrineVik.Core.Tokenising;
 
 namespace PrineVik.Cli.Commands;
 

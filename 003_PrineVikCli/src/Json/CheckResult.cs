@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PrineVik.Core.Scan;
 
 namespace PrineVik.Cli.Json;
 

@@ -6,31 +6,31 @@ using System.Text.Json.Serialization;
 public sealed record OptionDto
 {
     public OptionDto(
-        string spelling,
-        string description,
-        bool takesValue,
-        string? @default = null,
-        IReadOnlyList<string>? aliases = null,
-        IReadOnlyList<string>? values = null,
-        string? placeholder = null)
+        string Name,
+        string Description,
+        bool TakesValue = false,
+        string? Default = null,
+        IReadOnlyList<string>? Aliases = null,
+        IReadOnlyList<string>? Values = null,
+        string? ValueName = null)
     {
         // Only the spelling is checked; description may be null despite its type.
-        ArgumentException.ThrowIfNullOrEmpty(spelling);
-        Description = description;
-        TakesValue = takesValue;
-        Default = @default;
+        ArgumentException.ThrowIfNullOrEmpty(Name);
+        this.Description = Description;
+        this.TakesValue = TakesValue;
+        this.Default = Default;
         // A null list of aliases becomes empty, so Aliases is never null.
-        Aliases = aliases ?? [];
-        Values = values;
+        this.Aliases = Aliases ?? [];
+        this.Values = Values;
         // The primary spelling always comes first, so Spellings[0] is the name passed in; it is
         // built once here and not serialized.
-        Spellings = [spelling, .. Aliases];
+        Spellings = [Name, .. this.Aliases];
         // An explicit placeholder wins; otherwise allowed values form the hint, e.g. values
         // ["a","b"] give "<a|b>". With neither, Name gets no suffix.
-        var valueHint = placeholder ?? (values is not null ? "<" + string.Join('|', values) + ">" : null);
+        var valueHint = ValueName ?? (Values is not null ? "<" + string.Join('|', Values) + ">" : null);
         // Example: "--format" with alias "-f" and values ["json","text"] gives "--format, -f
         // <json|text>".
-        Name = string.Join(", ", Spellings) + (valueHint is null ? string.Empty : " " + valueHint);
+        this.Name = string.Join(", ", Spellings) + (valueHint is null ? string.Empty : " " + valueHint);
     }
 
     public string Name { get; }
@@ -63,7 +63,10 @@ public sealed record CommandDto(
     string Summary,
     string Usage,
     IReadOnlyList<PositionalDto> Positionals,
-    IReadOnlyList<OptionDto> Options);
+    IReadOnlyList<OptionDto>? Options = null)
+{
+    public IReadOnlyList<OptionDto> Options { get; init; } = Options ?? [];
+}
 
 public sealed record ExitCodeDto(int Code, string Meaning);
 

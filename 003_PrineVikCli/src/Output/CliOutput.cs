@@ -35,7 +35,7 @@ public sealed class CliOutput : IDisposable
         Verbose = verbose && !Quiet;
         // Quiet mutes human text only when it would reach the console; a report sent to --output
         // or printed as JSON is still written in full.
-        _suppressHumanText = Quiet && format == OutputFormat.Human && outputPath is null;
+        _suppressHumanText = Quiet && format == OutputFormat.Text && outputPath is null;
         if (outputPath is null)
         {
             // Stdout is left unflushed until Commit or Dispose, so a report goes out in few
@@ -93,12 +93,15 @@ public sealed class CliOutput : IDisposable
         _out.Write('\n');
     }
 
-    public static void Progress(string message, bool verbose)
+    public static void Progress(string message, bool verbose = true, bool rewrite = false)
     {
-        if (verbose) Diagnostics.WriteLine(message);
+        if (!verbose) return;
+        // A rewritten line returns to the start of the line and overwrites the previous progress.
+        if (rewrite) Diagnostics.Write("\r" + message);
+        else Diagnostics.WriteLine(message);
     }
 
-    public static void Error(string code, string message, string? hint, OutputFormat format)
+    public static void Error(string code, string message, string? hint = null, OutputFormat format = OutputFormat.Text)
     {
         if (format == OutputFormat.Json)
         {

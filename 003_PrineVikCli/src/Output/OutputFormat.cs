@@ -1,11 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using PrineVik.Cli.Commands;
 using PrineVik.Cli.Json;
-using PrineVik.Core.Check;
-using PrineVik.Core.Diffing;
-using PrineVik.Core.Format;
 using PrineVik.Core.Hosting;
-using PrineVik.Core.Parity;
 using PrineVik.Core.Reporting;
 
 namespace PrineVik.Cli.Output;

@@ -1,7 +1,0 @@
-namespace PrineVik.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void Builds() => Assert.True(true);
-}
