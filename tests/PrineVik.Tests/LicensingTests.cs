@@ -23,7 +23,9 @@ public sealed class LicensingTests : IDisposable
 
         Assert.Equal(LicenceState.None, (await service.CheckNowAsync()).State);
         Assert.Equal(LicenceState.None, service.Status().State);
-        Assert.Equal(DeactivationOutcome.NotActivated, await service.DeactivateAsync());
+        // With a cancellable token, as the CLI gives it.
+        using var patience = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        Assert.Equal(DeactivationOutcome.NotActivated, await service.DeactivateAsync(patience.Token));
         Assert.Equal(0, _http.Calls);
     }
 

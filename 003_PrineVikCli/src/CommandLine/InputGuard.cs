@@ -37,7 +37,7 @@ internal static class InputGuard {
   ///   Whether the file is meant to be a PowerBuilder library of its own; only that changes the
   ///   refusal for a directory.
   /// </param>
-  public static void RequireFile(string path, bool container) {
+  public static void RequireFile(string path, bool container = false) {
     if (File.Exists(path)) {
       return;
     }

@@ -87,8 +87,8 @@ internal static class CompareArguments
     public static DetectMode ParseDetect(string? value) => value?.ToUpperInvariant() switch
     {
         null => DetectMode.None,
-        "F" => DetectMode.F,
-        "H" => DetectMode.H,
+        "F" => DetectMode.FirstExtension,
+        "H" => DetectMode.Header,
         _ => throw new ArgumentParseException("Unknown detect mode '" + value + "'. Expected F or H.")
     };
 

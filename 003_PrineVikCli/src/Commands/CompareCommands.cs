@@ -101,7 +101,7 @@ public static class CompareCommands
         foreach (var node in comparison.ContentNodes())
         {
             // Unchanged nodes are listed only when --all is given.
-            if (!includeUnchanged && node.Status == ChangeStatus.Same)
+            if (!includeUnchanged && node.Status == ChangeStatus.Unchanged)
                 continue;
 
             output.Line($"{Marker(node.Status)} {node.Name}  ({node.Kind})");
@@ -122,9 +122,9 @@ public static class CompareCommands
 
     private static string Render(DiffRow row) => row.Kind switch
     {
-        LineChangeKind.Equal => "  " + row.OldText,
+        LineChangeKind.Unchanged => "  " + row.OldText,
         LineChangeKind.Deleted => "- " + row.OldText,
-        LineChangeKind.Inserted => "+ " + row.NewText,
+        LineChangeKind.Added => "+ " + row.NewText,
         _ => "- " + row.OldText + "\n    + " + row.NewText,
     };
 
@@ -141,9 +141,9 @@ public static class CompareCommands
     private static CompareResult BuildResult(Side left, Side right, DocumentComparison comparison,
         CompareOptions options, int context, bool includeUnchanged) =>
         new(
-            Schema: 1,
-            Left: left.ToDto(),
-            Right: right.ToDto(),
+            SchemaVersion: 1,
+            Old: left.ToDto(),
+            New: right.ToDto(),
             Identical: comparison.Identical,
             Options: new CompareOptionsDto(options.Diff.IgnoreWhitespace, options.Diff.IgnoreCase,
                 options.Diff.ResyncThreshold, options.Diff.InlineMode.ToString().ToLowerInvariant(),
@@ -266,7 +266,7 @@ public static class CompareCommands
         // error rather than a generic missing-file error.
         InputGuard.RefuseSolutionLibraryFolder(path, "NOT_A_CONTAINER");
 
-        InputGuard.RequireFile(path, library: true);
+        InputGuard.RequireFile(path, container: true);
         try
         {
             return PblContainer.Open(path);

@@ -32,19 +32,19 @@ public static class ContainerCommands
             FormatVersion: container.Header.Version,
             CreatedUtc: FormatUtc(container.Header.Created),
             Comment: container.Header.Comment,
-            IsEmbedded: container.IsEmbedded,
+            Embedded: container.IsEmbedded,
             ContainerStart: container.ContainerStart,
             FileSize: container.FileLength,
             EntryCount: entries.Count,
             Counts: new ContainerCounts(
-                Source: entries.Count(e => e.Kind == PblEntryKind.SourceEntry),
-                Compiled: entries.Count(e => e.Kind == PblEntryKind.CompiledEntry),
-                Resource: entries.Count(e => e.Kind == PblEntryKind.ResourceEntry)));
+                Source: entries.Count(e => e.Kind == PblEntryKind.Source),
+                Compiled: entries.Count(e => e.Kind == PblEntryKind.Compiled),
+                Resource: entries.Count(e => e.Kind == PblEntryKind.Resource)));
 
         if (output.IsJson)
         {
             output.Json(result, CliJsonContext.Default.InfoResult);
-            return ExitCodes.Success;
+            return CommandCatalog.Success.Code;
         }
 
         output.Line($"Container      {path}");
@@ -61,7 +61,7 @@ public static class ContainerCommands
         if (result.Comment.Length > 0)
             output.Line($"Comment        {result.Comment}");
         output.Line($"Entries        {entries.Count} ({result.Counts.Source} source, {result.Counts.Compiled} compiled, {result.Counts.Resource} resource)");
-        return ExitCodes.Success;
+        return CommandCatalog.Success.Code;
     }
 
     /// <summary>
@@ -83,9 +83,9 @@ public static class ContainerCommands
             // row is built.
             var wanted = kind.ToLowerInvariant() switch
             {
-                "source"   => PblEntryKind.SourceEntry,
-                "compiled" => PblEntryKind.CompiledEntry,
-                "resource" => PblEntryKind.ResourceEntry,
+                "source"   => PblEntryKind.Source,
+                "compiled" => PblEntryKind.Compiled,
+                "resource" => PblEntryKind.Resource,
                 _ => throw new ArgumentParseException($"Unknown entry kind '{kind}'. Expected source, compiled or resource."),
             };
             selection = selection.Where(e => e.Kind == wanted).ToList();
@@ -107,7 +107,7 @@ public static class ContainerCommands
                 Type: entry.TypeLabel,
                 Kind: entry.Kind.ToString().ToLowerInvariant(),
                 Size: entry.PayloadLength,
-                CommentBytes: entry.CommentLengthBytes,
+                CommentLength: entry.CommentLengthBytes,
                 MtimeUtc: FormatUtc(entry.Modified),
                 Comment: comment));
         }
@@ -117,7 +117,7 @@ public static class ContainerCommands
             output.Json(new ListResult(1, address.ContainerPath,
                 container.Flavour.ToString().ToLowerInvariant(), rows.Count, rows),
                 CliJsonContext.Default.ListResult);
-            return ExitCodes.Success;
+            return CommandCatalog.Success.Code;
         }
 
         // JSON has already returned above, so an empty selection still gives JSON an empty rows
@@ -125,7 +125,7 @@ public static class ContainerCommands
         if (rows.Count == 0)
         {
             output.Line("No entries matched.");
-            return ExitCodes.Success;
+            return CommandCatalog.Success.Code;
         }
 
         var headers = withComments
@@ -138,7 +138,7 @@ public static class ContainerCommands
         output.Table(headers, tableRows);
         output.Line("");
         output.Line($"{rows.Count} entries.");
-        return ExitCodes.Success;
+        return CommandCatalog.Success.Code;
     }
 
     public static int Export(ArgumentList args, CliOutput output) => WriteEntries(args, output, sourceExport: true);
@@ -187,8 +187,8 @@ public static class ContainerCommands
         // reported only in verbose progress.
         if (sourceExport)
         {
-            var nonSource = selected.Where(e => e.Kind != PblEntryKind.SourceEntry).ToList();
-            selected = selected.Where(e => e.Kind == PblEntryKind.SourceEntry).ToList();
+            var nonSource = selected.Where(e => e.Kind != PblEntryKind.Source).ToList();
+            selected = selected.Where(e => e.Kind == PblEntryKind.Source).ToList();
             foreach (var skipped in nonSource)
                 CliOutput.Progress($"skipping {skipped.Name}: not a source entry", output.Verbose);
         }
@@ -200,7 +200,7 @@ public static class ContainerCommands
                     CliJsonContext.Default.ExportResult);
             else
                 output.Line("No entries matched.");
-            return ExitCodes.Success;
+            return CommandCatalog.Success.Code;
         }
 
         if (toStdout)
@@ -215,7 +215,7 @@ public static class ContainerCommands
             using var stdout = Console.OpenStandardOutput();
             stdout.Write(raw);
             stdout.Flush();
-            return ExitCodes.Success;
+            return CommandCatalog.Success.Code;
         }
 
         // Validate every destination up front, so a refusal or a collision half
@@ -268,7 +268,7 @@ public static class ContainerCommands
             output.Line($"{written.Count} files written to {Path.GetFullPath(destination)}.");
         }
 
-        return ExitCodes.Success;
+        return CommandCatalog.Success.Code;
     }
 
     /// <summary>
@@ -317,7 +317,7 @@ public static class ContainerCommands
         // Both guards run before opening, so a folder or a missing path is reported with its own
         // message rather than a format error.
         InputGuard.RefuseSolutionLibraryFolder(path, "NOT_A_CONTAINER");
-        InputGuard.RequireFile(path, mustBeContainer: true);
+        InputGuard.RequireFile(path, container: true);
         try
         {
             return PblContainer.Open(path);

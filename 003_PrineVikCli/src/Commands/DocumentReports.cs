@@ -71,7 +71,7 @@ public static class DocumentReports
     {
         // The file must exist whether it is a container or a plain source file; it need not be a
         // container here.
-        InputGuard.RequireFile(address.ContainerPath, mustBeContainer: false);
+        InputGuard.RequireFile(address.ContainerPath, container: false);
 
         // An address with no entry part is compared as a file directly, without opening a
         // container.

@@ -141,7 +141,7 @@ public static class MergeCommands
                     : "Not written: the result carries conflict markers an input already had. Remove them, or pass --force-partial.");
         }
 
-        return result.Clean ? (int)ExitCode.Success : 3;
+        return result.Clean ? CommandCatalog.Success.Code : 3;
     }
 
     /// <summary>
@@ -187,9 +187,9 @@ public static class MergeCommands
         }
 
         var entry = entries[0];
-        // Source-comment entries are exported to source text first. Every other kind is parsed
+        // Source entries are exported to source text first. Every other kind is parsed
         // from its raw stored payload.
-        var payload = entry.Kind == PblEntryKind.SourceComment
+        var payload = entry.Kind == PblEntryKind.Source
             ? PbExport.ExportSource(container, entry)
             : container.ReadPayload(entry);
         return ParserRegistry.ParseBytes(payload, entry.Name, options, detect);
@@ -213,14 +213,14 @@ public static class MergeCommands
         => InputGuard.RequireObject(address, instead);
 
     /// <summary>
-    /// Matching is case-insensitive. An absent flag means automatic detection, F chooses by
-    /// extension, and H chooses by content.
+    /// Matching is case-insensitive. An absent flag means no detection, F chooses by first
+    /// extension, and H chooses by export header.
     /// </summary>
     private static DetectMode ParseDetect(string? value) => value?.ToUpperInvariant() switch
     {
-        null => DetectMode.Auto,
-        "F" => DetectMode.Extension,
-        "H" => DetectMode.Content,
+        null => DetectMode.None,
+        "F" => DetectMode.FirstExtension,
+        "H" => DetectMode.Header,
         _ => throw new ArgumentParseException($"Unknown detect mode '{value}'. Expected F or H."),
     };
 }

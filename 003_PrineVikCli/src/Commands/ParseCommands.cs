@@ -74,7 +74,7 @@ public static class ParseCommands
             }
         }
 
-        return (int)ExitCode.Success;
+        return CommandCatalog.Success.Code;
     }
 
     /// <summary>
@@ -171,7 +171,7 @@ public static class ParseCommands
         if (output.IsJson)
         {
             output.Json(new TokensResult(1, tokenizer.Language, tokenLines.Count, tokenLines), CliJsonContext.Default.TokensResult);
-            return (int)ExitCode.Success;
+            return CommandCatalog.Success.Code;
         }
 
         output.Line("Language " + tokenizer.Language);
@@ -186,7 +186,7 @@ public static class ParseCommands
             }
         }
 
-        return (int)ExitCode.Success;
+        return CommandCatalog.Success.Code;
     }
 
     /// <summary>
@@ -215,8 +215,8 @@ public static class ParseCommands
         }
 
         var entry = entries[0];
-        // Source-comment entries are exported to source text, and other kinds are read as stored.
-        byte[] payload = entry.Kind == PblEntryKind.SourceComment
+        // Source entries are exported to source text, and other kinds are read as stored.
+        byte[] payload = entry.Kind == PblEntryKind.Source
             ? PbExport.ExportSource(container, entry)
             : container.ReadPayload(entry);
         // The label is the full container address, which tells apart entries with the same name in
@@ -244,9 +244,9 @@ public static class ParseCommands
 
     private static DetectMode ParseDetect(string? value) => value?.ToUpperInvariant() switch
     {
-        null => DetectMode.Auto,
-        "F" => DetectMode.Extension,
-        "H" => DetectMode.Content,
+        null => DetectMode.None,
+        "F" => DetectMode.FirstExtension,
+        "H" => DetectMode.Header,
         _ => throw new ArgumentParseException($"Unknown detect mode '{value}'. Expected F or H."),
     };
 

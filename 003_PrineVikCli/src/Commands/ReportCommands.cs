@@ -152,7 +152,7 @@ public static class ReportCommands
             Kind: kind,
             Old: report.Metadata.OldLabel,
             New: report.Metadata.NewLabel,
-            Format: format.ToString().ToLowerInvariant(),
+            ReportFormat: format.ToString().ToLowerInvariant(),
             Output: target,
             Bytes: bytes,
             Sha256: sha256,

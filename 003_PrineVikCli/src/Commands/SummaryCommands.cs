@@ -37,7 +37,7 @@ public static class SummaryCommands
 
         var run = Run(args, args.Positional[1], args.Positional[2], output.Verbose);
         var comparison = run.Comparison;
-        // --changed-only filters the rows shown and counted in RowCount, but Counts and Identical
+        // --changed-only filters the rows shown and counted in EntryCount, but Counts and Identical
         // always cover the full comparison.
         IReadOnlyList<SummaryRow> rows = args.HasFlag("changed-only") ? [.. comparison.Changed()] : comparison.Rows;
 
@@ -55,8 +55,8 @@ public static class SummaryCommands
                         comparison.Counts.Modified,
                         comparison.Counts.Deleted,
                         comparison.Counts.Unchanged),
-                    RowCount: rows.Count,
-                    Rows: rows.Select(ToDto).ToList(),
+                    EntryCount: rows.Count,
+                    Entries: rows.Select(ToDto).ToList(),
                     Notes: comparison.Notes.Select(ToDto).ToList()),
                 CliJsonContext.Default.CompareLibraryResult);
 
@@ -226,10 +226,10 @@ public static class SummaryCommands
             Type: row.TypeLabel,
             OldSize: row.OldSize,
             NewSize: row.NewSize,
-            OldModified: CompareArguments.Utc(row.OldModified),
-            NewModified: CompareArguments.Utc(row.NewModified),
-            Old: row.Old?.ToString(),
-            New: row.New?.ToString());
+            OldMtimeUtc: CompareArguments.Utc(row.OldModified),
+            NewMtimeUtc: CompareArguments.Utc(row.NewModified),
+            OldPath: row.Old?.ToString(),
+            NewPath: row.New?.ToString());
 
     internal static SummaryNoteDto ToDto(FileSetNote note) =>
         new(
@@ -238,7 +238,7 @@ public static class SummaryCommands
             Name: note.Name,
             Paths: note.Paths,
             Detail: note.Detail,
-            Text: FileSetNoteText.Describe(note));
+            Message: FileSetNoteText.Describe(note));
 
     private sealed class StderrProgress : IProgress<FileSetCompareProgress>
     {

@@ -181,7 +181,7 @@ public static class ValidateCommand
         library.WarningCount,
         library.Findings.Select(f => new FindingDto(f.Code, f.Severity.ToString().ToLowerInvariant(), f.Message, f.Offset, f.Entry)).ToList(),
         library.Failure is { } failure
-            ? new ValidateErrorDto(failure == LibraryReadFailure.NotAContainer ? "NOT_A_CONTAINER" : "IO_ERROR", library.FailureMessage ?? string.Empty)
+            ? new ValidateErrorDto(failure == LibraryReadFailure.NotALibrary ? "NOT_A_CONTAINER" : "IO_ERROR", library.FailureMessage ?? string.Empty)
             : null);
 
     private static void WriteText(LibraryVerificationRun run, CliOutput output)
