@@ -53,7 +53,7 @@ internal static class Program
                 "To see what changed inside each object, open the comparison in prinevik:",
                 "https://product.example"),
 
-            HelpTrailer = static () => "\npb-diff-ci needs no licence and makes no network call. It may be used under the usage terms\non prinevik's licence page: docs/licence.html in the prinevik installation or ZIP.\n",
+            HelpTrailer = static () => "\nprinevik-ci needs no licence and makes no network call. It may be used under the usage terms\non prinevik's licence page: docs/licence.html in the prinevik installation or ZIP.\n",
         };
 
         // The returned value becomes the process exit code, taken from the set in ExitCodes, which

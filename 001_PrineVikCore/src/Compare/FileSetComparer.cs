@@ -75,7 +75,7 @@ public static class FileSetComparer
             newClaimed.Add(newTarget);
             bool changed = HasChanged(oldTarget, newTarget, options, containers, notes);
             rows.Add(Row($"{oldTarget.Name} → {newTarget.Name}",
-                changed ? ChangeStatus.Modified : ChangeStatus.Unchanged, oldTarget, newTarget, containers));
+                changed ? ChangeStatus.RenamedModified : ChangeStatus.RenamedUnchanged, oldTarget, newTarget, containers));
         }
 
         List<CompareTarget> oldSetAside = [], newSetAside = [];

@@ -9,4 +9,7 @@ public enum LineChangeKind
     Added,
     Deleted,
     Modified,
+
+    /// <summary>A three-way row both sides changed; only a merge's overview strip marks it.</summary>
+    Both,
 }

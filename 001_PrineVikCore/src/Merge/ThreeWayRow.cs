@@ -21,6 +21,9 @@ public sealed partial record ThreeWayRow(int? LeftIndex, DiffRow? Left, int? Rig
 
     public bool IsChanged => LeftChanged || RightChanged;
 
+    /// <summary>What became of the base line: the kind of the side that changed it, left first; Unchanged when neither did.</summary>
+    public LineChangeKind BaseKind => LeftChanged && Left!.OldLine is not null ? LeftKind : RightChanged && Right!.OldLine is not null ? RightKind : LineChangeKind.Unchanged;
+
     /// <summary>True when both sides changed the row and differ in kind, in whether they have a new line, or in the new text.</summary>
     public bool IsConflict => LeftChanged && RightChanged && (LeftKind != RightKind || Left!.NewLine.HasValue != Right!.NewLine.HasValue || !string.Equals(Left.NewText, Right.NewText, StringComparison.Ordinal));
 

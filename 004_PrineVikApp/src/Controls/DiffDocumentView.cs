@@ -1393,9 +1393,8 @@ public sealed class DiffDocumentView : FrameworkElement, IScrollInfo
         var language = _tokenizer.Language;
         foreach (var token in tokens)
         {
-            // Plain tokens are skipped, so only classified tokens draw glyphs. Text the tokenizer
-            // marks as plain gets no foreground run here.
-            if (token.Class == TokenClass.Plain)
+            // Whitespace tokens are skipped: they draw no glyphs.
+            if (token.Class == TokenClass.Whitespace)
             {
                 continue;
             }

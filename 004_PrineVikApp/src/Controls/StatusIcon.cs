@@ -75,7 +75,7 @@ public sealed class StatusIcon : Control
         ChangeStatus.New => MergeIcon.New,
         ChangeStatus.Deleted => MergeIcon.Deleted,
         ChangeStatus.Modified => MergeIcon.Modified,
-        ChangeStatus.Renamed => MergeIcon.RenamedUnchanged,
+        ChangeStatus.RenamedUnchanged => MergeIcon.RenamedUnchanged,
         ChangeStatus.RenamedModified => MergeIcon.RenamedModified,
         _ => MergeIcon.None,
     };
@@ -185,8 +185,8 @@ public sealed class StatusIcon : Control
     public static void Apply(ColourSettings colours)
     {
         ArgumentNullException.ThrowIfNull(colours);
-        // The syntax theme is forced to Plain so badge colours depend only on the status palette.
-        Paint(Badges.Value, new ChangePalette(colours with { SyntaxTheme = SyntaxTheme.Plain }));
+        // The syntax theme is forced to Light so badge colours depend only on the status palette.
+        Paint(Badges.Value, new ChangePalette(colours with { SyntaxTheme = SyntaxTheme.Light }));
     }
 
     private static void Paint(

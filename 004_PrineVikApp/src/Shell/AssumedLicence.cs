@@ -43,12 +43,12 @@ internal sealed class AssumedLicence : IAppLicence
     /// Every action fails or declines without any network call, leaving the assumed status in
     /// place.
     /// </summary>
-    public Task<ActivationResult> ActivateAsync(string key, string label, bool takeOver,
+    public Task<ActivationResult> ActivateAsync(string key, string? label, bool takeOver,
             TermsApproval approval) =>
-        Task.FromResult(new ActivationResult(ActivationOutcome.Failed, Status, null, null));
+        Task.FromResult(new ActivationResult(ActivationOutcome.Unreachable, Status, null, null));
 
     /// <summary>
-    /// Claims success while the status stays Licensed.
+    /// Claims success while the status stays valid.
     /// </summary>
     public Task<DeactivationOutcome> DeactivateAsync() =>
         Task.FromResult(DeactivationOutcome.Deactivated);
@@ -58,11 +58,11 @@ internal sealed class AssumedLicence : IAppLicence
     public TermsApproval? Approval => null;
 
     public Task<TrialResult> StartTrialAsync(string email, TrialDetails details, LicenceTerms terms,
-            TermsApproval? approval, bool consent) =>
-        Task.FromResult(new TrialResult(TrialOutcome.ConsentNeeded, Status, null));
+            TermsApproval approval, bool consent) =>
+        Task.FromResult(new TrialResult(TrialOutcome.Unreachable, Status, null));
 
     public Task<ApprovalOutcome> ApproveTermsAsync(TermsApproval approval) =>
-        Task.FromResult(ApprovalOutcome.RecordingFailed);
+        Task.FromResult(ApprovalOutcome.Unreachable);
 
     public Task<LicenceTerms?> TermsAwaitingApprovalAsync() => Task.FromResult<LicenceTerms?>(null);
 
@@ -76,11 +76,11 @@ internal sealed class AssumedLicence : IAppLicence
     public string? ReportPreview(SupportReport report, string keyShownAs) => null;
 
     public Task<SupportResult> SendReportAsync(SupportReport report) =>
-        Task.FromResult(new SupportResult(SupportOutcome.Unreachable, null));
+        Task.FromResult(new SupportResult(SupportOutcome.Unavailable, null));
 
     /// <summary>
-    /// Fixed for the whole run: licensed by key with no problem and no details.
+    /// Fixed for the whole run: valid on this machine with no problem and no details.
     /// </summary>
     public LicenceStatus Status { get; } = new(
-        LicenceState.Licensed, LicenceSource.Key, LicenceProblem.None, null, null);
+        LicenceState.Valid, LicenceSource.Machine, LicenceProblem.None, null, null);
 }

@@ -24,8 +24,8 @@ internal interface IAppLicence
     bool ClockDiffers { get; }
     event System.EventHandler Changed;
 
-    /// <summary>Re-checks the licence, reporting whether it was terminated remotely.</summary>
-    Task<(LicenceStatus Status, bool TerminatedRemotely)> CheckNowAsync();
+    /// <summary>Re-checks the licence, reporting whether the check reached the service.</summary>
+    Task<(LicenceStatus Status, bool ReachedService)> CheckNowAsync();
 
     /// <summary>Activates a key, optionally taking over an existing activation.</summary>
     Task<ActivationResult> ActivateAsync(string key, string? label, bool takeOver, TermsApproval approval);
@@ -34,7 +34,7 @@ internal interface IAppLicence
     Task<DeactivationOutcome> DeactivateAsync();
 
     /// <summary>The licence terms to be agreed to.</summary>
-    Task<LicenceTerms> TermsAsync();
+    Task<LicenceTerms?> TermsAsync();
 
     /// <summary>The last terms approval given.</summary>
     TermsApproval? Approval { get; }
@@ -65,7 +65,7 @@ internal interface IAppLicence
     string SupportHost { get; }
 
     /// <summary>A preview of the report to be sent, with the key shown as given.</summary>
-    string ReportPreview(SupportReport report, string keyShownAs);
+    string? ReportPreview(SupportReport report, string keyShownAs);
 
     /// <summary>Sends a problem report.</summary>
     Task<SupportResult> SendReportAsync(SupportReport report);

@@ -162,7 +162,7 @@ internal sealed class MachineLicence : IAppLicence, IDisposable
     }
 
     /// <summary>Activates <paramref name="key"/> on this machine; publishes a fresh snapshot on success.</summary>
-    public async Task<ActivationResult> ActivateAsync(string key, string label, bool takeOver, TermsApproval approval)
+    public async Task<ActivationResult> ActivateAsync(string key, string? label, bool takeOver, TermsApproval approval)
     {
         using CancellationTokenSource patience = new(ActionPatience);
         ActivationResult result = await Task.Run(() => _service.ActivateAsync(key, label, takeOver, approval, patience.Token));
@@ -197,7 +197,7 @@ internal sealed class MachineLicence : IAppLicence, IDisposable
     }
 
     /// <summary>The licence terms THIS app was built under — the approval's other half.</summary>
-    public TermsApproval Approval => _service.Approval();
+    public TermsApproval? Approval => _service.Approval();
 
     /// <summary>Asks for a trial here — the form's work, on the thread pool and bounded.</summary>
     public async Task<TrialResult> StartTrialAsync(
@@ -243,7 +243,7 @@ internal sealed class MachineLicence : IAppLicence, IDisposable
     public string SupportHost => _service.Instance.SupportHost;
 
     /// <summary>What the panel shows before confirmation: the report as a reader reads it.</summary>
-    public string ReportPreview(SupportReport report, string keyShownAs) =>
+    public string? ReportPreview(SupportReport report, string keyShownAs) =>
         _service.ReportPreview(report, keyShownAs);
 
     /// <summary>Sends an approved report — the dialog's button, on the thread pool and bounded.</summary>

@@ -266,7 +266,7 @@ public sealed class CompareSummaryDocument : DocumentViewModel
 
             _comparison = comparison;
             // "Identical" here is whatever the chosen kind of comparison says.
-            SidesAreIdentical = Selections.NamesOnePairOfFiles(_selection)
+            SidesAreIdentical = _selection.IsSinglePair
                 && comparison.Identical
                 && _settings.General.WarnWhenFilesAreIdentical;
             Show();
@@ -337,13 +337,13 @@ public sealed class CompareSummaryDocument : DocumentViewModel
     };
 
     /// <summary>
-    /// Any compare type other than the two named ones maps to the hybrid mode.
+    /// Any compare type other than the two named ones maps to the parsed (hybrid) mode.
     /// </summary>
     private ObjectCompareMode Mode => _settings.PowerBuilder.ObjectCompareType switch
     {
-        ObjectCompareType.ByDateOnly => ObjectCompareMode.DateAndSize,
-        ObjectCompareType.ByContentOnly => ObjectCompareMode.Content,
-        _ => ObjectCompareMode.Hybrid,
+        ObjectCompareType.Metadata => ObjectCompareMode.Metadata,
+        ObjectCompareType.Binary => ObjectCompareMode.Binary,
+        _ => ObjectCompareMode.Parsed,
     };
 
     private void Show()
@@ -574,7 +574,7 @@ public sealed class CompareSummaryDocument : DocumentViewModel
     /// </summary>
     private bool PairHasChanged(Pairing pairing)
     {
-        if (Mode == ObjectCompareMode.DateAndSize)
+        if (Mode == ObjectCompareMode.Metadata)
         {
             // In date-and-size mode, a size or a timestamp differing counts as a change; the bytes
             // are never read.
@@ -591,7 +591,7 @@ public sealed class CompareSummaryDocument : DocumentViewModel
             return false;
         }
 
-        if (Mode == ObjectCompareMode.Content)
+        if (Mode == ObjectCompareMode.Binary)
         {
             return true;
         }
@@ -669,7 +669,7 @@ public sealed class CompareSummaryDocument : DocumentViewModel
         var result = new List<FileSetNote>();
         foreach (var note in _comparison.Notes)
         {
-            if (note.Kind != FileSetNoteKind.Ambiguous)
+            if (note.Kind != FileSetNoteKind.AmbiguousName)
             {
                 result.Add(note);
                 continue;
@@ -778,8 +778,8 @@ public sealed class CompareSummaryDocument : DocumentViewModel
                     : Strings.Selection_New;
 
                 // Compiled-file groups count the files their notes name rather than the notes.
-                var count = group.Key.Kind is FileSetNoteKind.CompiledReadingAsSource
-                    or FileSetNoteKind.CompiledReadingAsSetAside
+                var count = group.Key.Kind is FileSetNoteKind.CompiledBesideSource
+                    or FileSetNoteKind.CompiledSetAside
                     ? group.Sum(note => note.Paths.Count)
                     : group.Count();
 
@@ -793,12 +793,12 @@ public sealed class CompareSummaryDocument : DocumentViewModel
 
     private static string Heading(FileSetNoteKind kind) => kind switch
     {
-        FileSetNoteKind.MissingFromOtherSide => Strings.Summary_GroupMissing,
-        FileSetNoteKind.Unreadable => Strings.Summary_GroupUnreadable,
+        FileSetNoteKind.MissingInput => Strings.Summary_GroupMissing,
+        FileSetNoteKind.UnreadableFolder => Strings.Summary_GroupUnreadable,
         FileSetNoteKind.NotALibrary => Strings.Summary_GroupNotALibrary,
-        FileSetNoteKind.NotTheSetsFormat => Strings.Summary_GroupNotItsFormat,
-        FileSetNoteKind.CompiledReadingAsSource => Strings.Summary_GroupCompiledBesideSource,
-        FileSetNoteKind.CompiledReadingAsSetAside => Strings.Summary_GroupCompiledSetAside,
+        FileSetNoteKind.NotItsFormat => Strings.Summary_GroupNotItsFormat,
+        FileSetNoteKind.CompiledBesideSource => Strings.Summary_GroupCompiledBesideSource,
+        FileSetNoteKind.CompiledSetAside => Strings.Summary_GroupCompiledSetAside,
         FileSetNoteKind.SourceControlCopy => Strings.Summary_GroupSourceControlCopy,
         FileSetNoteKind.UnreadableEntry => Strings.Summary_GroupUnreadableEntry,
         _ => Strings.Summary_GroupAmbiguous,
@@ -813,19 +813,19 @@ public sealed class CompareSummaryDocument : DocumentViewModel
 
         return note.Kind switch
         {
-            FileSetNoteKind.MissingFromOtherSide => Format(
+            FileSetNoteKind.MissingInput => Format(
                 Strings.Summary_NoteMissing, side, note.Name),
-            FileSetNoteKind.Unreadable => Format(
+            FileSetNoteKind.UnreadableFolder => Format(
                 Strings.Summary_NoteUnreadable, side, note.Name, note.Detail),
             FileSetNoteKind.NotALibrary => Format(
                 Strings.Summary_NoteNotALibrary, side, note.Name),
-            FileSetNoteKind.NotTheSetsFormat => Format(
+            FileSetNoteKind.NotItsFormat => Format(
                 Strings.Summary_NoteNotItsFormat, side, note.Name, note.Detail),
 
-            FileSetNoteKind.CompiledReadingAsSource => Format(
+            FileSetNoteKind.CompiledBesideSource => Format(
                 Strings.Summary_NoteCompiledBesideSource, side,
                 note.Paths.Count, string.Join(", ", note.Paths.Select(Path.GetFileName))),
-            FileSetNoteKind.CompiledReadingAsSetAside => Format(
+            FileSetNoteKind.CompiledSetAside => Format(
                 Strings.Summary_NoteCompiledSetAside, side,
                 note.Paths.Count, string.Join(", ", note.Paths)),
 

@@ -446,7 +446,7 @@ public sealed class FileCompareDocument : DocumentViewModel, IHasChangePosition
         }
         if (_comparison is null)
         {
-            return new SourceProjection([], [], mapsToNodeDiff: false);
+            return new SourceProjection([], [], MapsToNodeDiff: false);
         }
         projection = SourceProjector.Project(_comparison, node);
         _sourceProjections[node] = projection;
@@ -526,7 +526,7 @@ public sealed class FileCompareDocument : DocumentViewModel, IHasChangePosition
             // U C C U C give anchors 1 and 4.
             for (var row = 0; row < rows.Count; row++)
             {
-                var changed = rows[row].Kind != DiffRowKind.Unchanged;
+                var changed = rows[row].Kind != LineChangeKind.Unchanged;
                 if (changed && !inChange) { anchors.Add(row); }
                 inChange = changed;
             }
@@ -805,7 +805,7 @@ public sealed class FileCompareDocument : DocumentViewModel, IHasChangePosition
         var handEdit = item.IsHandEdited;                     // read before the act clears it
         var moved = _block >= 0
             ? (item.Blocks[_block].Status == ChangeStatus.New ? item.RemoveNewBlock(_block) : item.RestoreBlock(_block))
-            : (item.EffectiveStatus == ChangeStatus.New ? item.RemoveNew(unchanged: true) : item.Restore(unchanged: true));
+            : (item.EffectiveStatus == ChangeStatus.New ? item.RemoveNew(includeChildren: true) : item.Restore(includeChildren: true));
         Applied(item, moved, handEdit);
     }
 
@@ -815,7 +815,7 @@ public sealed class FileCompareDocument : DocumentViewModel, IHasChangePosition
         if (IsBusy || CurrentItem is not { } item) { return; }
 
         var handEdit = item.IsHandEdited;
-        var moved = _block >= 0 ? item.ResetBlock(_block) : item.Reset(unchanged: true);
+        var moved = _block >= 0 ? item.ResetBlock(_block) : item.Reset(includeChildren: true);
         Applied(item, moved, handEdit);
     }
 
@@ -865,9 +865,9 @@ public sealed class FileCompareDocument : DocumentViewModel, IHasChangePosition
 
     private static string Describe(MergeItem item) => item.State switch
     {
-        MergeState.RestoredDeleted => Strings.Compare_MergeDeletedRestored,
-        MergeState.RemovedNew => Strings.Compare_MergeNewRemoved,
-        MergeState.RestoredModified => Strings.Compare_MergeModifiedRestored,
+        MergeState.DeletedRestored => Strings.Compare_MergeDeletedRestored,
+        MergeState.NewRemoved => Strings.Compare_MergeNewRemoved,
+        MergeState.ModifiedRestored => Strings.Compare_MergeModifiedRestored,
         MergeState.Mixed => item.IsHandEdited ? Strings.Compare_MergeEdited : Strings.Compare_MergePartlyMerged,
         _ => Strings.Compare_MergeTookNew,
     };

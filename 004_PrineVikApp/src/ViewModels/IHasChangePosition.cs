@@ -10,6 +10,8 @@ public interface IHasChangePosition
     /// </summary>
     int ChangeOrdinal { get; }
     int ChangeTotal { get; }
+    /// <summary>The change ordinal and total as one line, empty when there is no change.</summary>
+    string ChangePosition { get; }
     int WithinItemOrdinal { get; }
     int WithinItemTotal { get; }
 }

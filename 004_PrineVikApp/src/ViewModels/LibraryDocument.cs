@@ -160,7 +160,7 @@ public sealed class LibraryDocument : DocumentViewModel
         IEnumerable<LibraryEntry> source = _all;
         if (_sourceOnly)
         {
-            source = source.Where(static e => e.Kind != PblEntryKind.ClientFile);
+            source = source.Where(static e => e.Kind == PblEntryKind.Source);
         }
         if (_search.Length > 0)
         {
@@ -337,6 +337,9 @@ public sealed class LibraryDocument : DocumentViewModel
 /// <param name="Modified">When the entry was last modified, in UTC.</param>
 public sealed record LibraryEntry(string Name, string Type, PblEntryKind Kind, long Size, DateTime Modified, string Comment)
 {
+    /// <summary>A DataWindow object's source, which is what can be picked to compare.</summary>
+    public bool IsDataObject => Kind == PblEntryKind.Source && PblEntryClassifier.ObjectType(Name) == "DataWindow";
+
     public string SizeText => Size.ToString("N0", CultureInfo.CurrentCulture);
     /// <summary>
     /// The invariant culture keeps this fixed format regardless of the user's locale, for example

@@ -489,10 +489,9 @@ public sealed class LibraryVerificationDocument : DocumentViewModel
         ArgumentException.ThrowIfNullOrEmpty(path);
         if (_run is null) return false;
 
-        // Text and Markdown are taken from the extension; any other extension, or none, is written
-        // as HTML.
-        ReportFormat format = ReportWriters.FromExtension(path) is ReportFormat.Text or ReportFormat.Markdown
-            ? ReportWriters.FromExtension(path)!.Value
+        // Markdown is taken from the extension; any other extension, or none, is written as HTML.
+        ReportFormat format = ReportWriters.FromExtension(path) is ReportFormat.Markdown
+            ? ReportFormat.Markdown
             : ReportFormat.Html;
 
         try

@@ -106,7 +106,7 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
     public string Headline => Status.State switch
     {
         LicenceState.Valid => IsTrial ? Strings.Licence_StateTrial : Strings.Licence_StateValid,
-        LicenceState.NoKey => Strings.Licence_StateNone,
+        LicenceState.None => Strings.Licence_StateNone,
         LicenceState.Expired => IsTrial ? TrialRunOut() : RunOut(),
         LicenceState.Suspended => Strings.Licence_StateSuspended,
         LicenceState.Moved when Status.MovedTo is { } host => Format(Strings.Licence_StateMovedTo, host),
@@ -114,8 +114,8 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
         LicenceState.Unverified => Strings.Licence_StateUnverified,
         _ => Status.Problem switch
         {
-            LicenceProblem.ClockRolledBack => Strings.Licence_StateClock,
-            LicenceProblem.WrongMachine => Strings.Licence_StateOtherMachine,
+            LicenceProblem.IssuedInFuture => Strings.Licence_StateClock,
+            LicenceProblem.OtherMachine => Strings.Licence_StateOtherMachine,
             _ => Strings.Licence_StateInvalid,
         },
     };
@@ -212,7 +212,7 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
     // ---- choosing what to do -----------------------------------------------
 
     /// <summary>True when a trial can still be started here.</summary>
-    public bool OffersTrial => Status.State == LicenceState.NoKey && !_licence.CiLicenceGiven;
+    public bool OffersTrial => Status.State == LicenceState.None && !_licence.CiLicenceGiven;
 
     /// <summary>True when a key can be entered here.</summary>
     public bool OffersKey => !IsValid || IsTrial;
@@ -384,6 +384,9 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
 
     /// <summary>True when the terms on offer are not the version already approved.</summary>
     public bool NeedsApproval => _terms is { } terms && _approval?.TermsVersion != terms.TermsVersion;
+
+    /// <summary>True when both ticks are given: the terms accepted and the clauses approved.</summary>
+    public bool ApprovalGiven => _acceptedAt is not null && _approvedAt is not null;
 
     /// <summary>True on the page where the change is put to the licensee, and on a trial or activation waiting for that change to be approved first.</summary>
     public bool ShowsApproval => !_disposed && NeedsApproval && (ShowsTrial || ShowsActivation || _panel == Panel.Approval);
@@ -562,7 +565,7 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
             // licence recorded, even when the call throws.
             _approval = _licence.Approval;
         }
-        if (result.Outcome == TrialOutcome.TermsChanged)
+        if (result.Outcome == TrialOutcome.TermsOutdated)
         {
             // The ticks were given for the old terms; the new ones are fetched and
             // need a fresh decision.
@@ -590,8 +593,8 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
             TrialOutcome.EmailUsed => Format(Strings.Licence_TrialEmailUsed, Contact),
             TrialOutcome.MachineUsed => Format(Strings.Licence_TrialMachineUsed, Contact),
             TrialOutcome.RateLimited => Format(Strings.Licence_TrialRateLimited, Contact),
-            TrialOutcome.NoMachine => Strings.Licence_NoFingerprint,
-            TrialOutcome.Rejected => Format(Strings.Licence_Refused, result.Detail ?? string.Empty),
+            TrialOutcome.NoFingerprint => Strings.Licence_NoFingerprint,
+            TrialOutcome.Refused => Format(Strings.Licence_Refused, result.Detail ?? string.Empty),
             _ => Format(Strings.Licence_TrialUnreachable, Contact),
         };
         Outcome = signalled;
@@ -695,9 +698,9 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
         {
             // A blank label is sent as null rather than as whitespace.
             var label = string.IsNullOrWhiteSpace(MachineLabel) ? null : MachineLabel;
-            var result = await _licence.ActivateAsync(LicenceKey, label, move: false, approval);
+            var result = await _licence.ActivateAsync(LicenceKey, label, takeOver: false, approval);
             // Once the window is closed, nobody is asked about a move.
-            if (!_disposed && result.Outcome == ActivationOutcome.OtherMachine && result.Other is { } other)
+            if (!_disposed && result.Outcome == ActivationOutcome.ActiveElsewhere && result.Other is { } other)
             {
                 // Declining returns from inside the try, so the finally block still clears IsBusy
                 // and refreshes.
@@ -709,7 +712,7 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
                 Outcome = Strings.Licence_Working;
                 // The second attempt reuses the same label and approval, so a move carries the
                 // same terms decision as the first try.
-                result = await _licence.ActivateAsync(LicenceKey, label, move: true, approval);
+                result = await _licence.ActivateAsync(LicenceKey, label, takeOver: true, approval);
             }
             if (result.Outcome == ActivationOutcome.Activated)
             {
@@ -755,7 +758,7 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
             // against the approval the licence now holds.
             _approval = _licence.Approval;
         }
-        if (outcome == ApprovalOutcome.TermsChanged)
+        if (outcome == ApprovalOutcome.TermsOutdated)
         {
             // As on a trial: the ticks were given for the old terms.
             ForgetTicks();
@@ -767,8 +770,8 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
             Refresh();
             return;
         }
-        // Unchanged counts as recorded too. Every other outcome is reported as noted offline.
-        var noted = outcome is ApprovalOutcome.Approved or ApprovalOutcome.Unchanged;
+        // Nothing to record counts as recorded too. Every other outcome is reported as noted offline.
+        var noted = outcome is ApprovalOutcome.Recorded or ApprovalOutcome.NothingToRecord;
         Outcome = noted
             ? Format(Strings.Licence_TermsApproved, approval.TermsVersion)
             : Strings.Licence_TermsApprovedOffline;
@@ -796,7 +799,7 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
             Outcome = result switch
             {
                 DeactivationOutcome.Deactivated => Strings.Licence_Deactivated,
-                DeactivationOutcome.Unavailable => NotReached(Strings.Licence_Unreachable),
+                DeactivationOutcome.Unreachable => NotReached(Strings.Licence_Unreachable),
                 _ => Strings.Licence_NotActivated,
             };
         }
@@ -890,12 +893,12 @@ public sealed partial class LicenceViewModel : ObservableObject, IDisposable
     private string Describe(ActivationResult result) => result.Outcome switch
     {
         ActivationOutcome.Activated => Strings.Licence_Activated,
-        ActivationOutcome.Rejected => Strings.Licence_UnknownKey,
+        ActivationOutcome.UnknownKey => Strings.Licence_UnknownKey,
         ActivationOutcome.Suspended => Strings.Licence_ActivationSuspended,
         ActivationOutcome.Expired => Strings.Licence_ActivationExpired,
         ActivationOutcome.TrialUsed => Strings.Licence_TrialUsed,
-        ActivationOutcome.NoMachine => Strings.Licence_NoFingerprint,
-        ActivationOutcome.Unavailable => NotReached(Strings.Licence_Unreachable),
+        ActivationOutcome.NoFingerprint => Strings.Licence_NoFingerprint,
+        ActivationOutcome.Unreachable => NotReached(Strings.Licence_Unreachable),
         _ => Format(Strings.Licence_Refused, result.Detail ?? string.Empty),
     };
 

@@ -214,7 +214,7 @@ public sealed class ReportProblemViewModel : ObservableObject, IDisposable
 		{
 			LicenceStatus status = licence.Status;
 
-			return status is { IsValid: true, Source: LicenceSource.File, Details.MachineId: not null };
+			return status is { IsValid: true, Source: LicenceSource.Machine, Details.MachineId: not null };
 		}
 	}
 

@@ -688,7 +688,7 @@ public sealed class OptionsViewModel : ObservableObject
     /// <summary>
     /// The token classes this table colours - every token class but the empty one.
     /// </summary>
-    private static IEnumerable<TokenClass> ColourableTokens() => Enum.GetValues<TokenClass>().Where(token => token != TokenClass.None);
+    private static IEnumerable<TokenClass> ColourableTokens() => Enum.GetValues<TokenClass>().Where(token => token != TokenClass.Whitespace);
 
     private void ReadSyntaxColours(ColourSettings colours)
     {

@@ -137,7 +137,7 @@ public sealed class ReportViewerDocument : DocumentViewModel
                         path, read.Version, 1),
                 ReportReadFault.NotAReport =>
                     string.Format(CultureInfo.CurrentCulture, Strings.Report_NotAReport, path),
-                ReportReadFault.UnsupportedKind =>
+                ReportReadFault.WithdrawnKind =>
                     string.Format(CultureInfo.CurrentCulture, Strings.Report_WithdrawnKind, path),
                 _ => string.Format(CultureInfo.CurrentCulture, Strings.Report_Malformed, path),
             };

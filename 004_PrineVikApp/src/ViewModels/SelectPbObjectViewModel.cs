@@ -106,7 +106,7 @@ public sealed class SelectPbObjectViewModel : ObservableObject
     }
 
     /// <summary>True when a library is chosen and the selected entry is a dataObject.</summary>
-    public bool CanAccept => _containerPath.Length > 0 && _selected?.Kind == PblEntryKind.DataObject;
+    public bool CanAccept => _containerPath.Length > 0 && _selected?.IsDataObject == true;
 
     /// <summary>«library!object» — <see langword="null"/> while there is nothing to compare to.</summary>
     public string? Address => CanAccept ? _containerPath + "!" + _selected!.Name : null;
@@ -217,7 +217,7 @@ public sealed class SelectPbObjectViewModel : ObservableObject
         int matching = _library.Entries.Count;
         // Counts dataObjects among the filtered entries only; with 47 entries, 3 matching and 12
         // dataObjects among those, the line reads as in the summary.
-        int dataObjects = _library.Entries.Count(entry => entry.Kind == PblEntryKind.DataObject);
+        int dataObjects = _library.Entries.Count(entry => entry.IsDataObject);
         Status = string.Format(CultureInfo.CurrentCulture, Strings.SelectObject_Counts,
             matching, Strings.Counted(_total, Strings.Count_Entries_One, Strings.Count_Entries),
             dataObjects);
@@ -240,7 +240,7 @@ public sealed class SelectPbObjectViewModel : ObservableObject
                 Path.GetFileName(_containerPath));
         else if (_total == 0)
             Problem = Strings.SelectObject_Empty;
-        else if (_selected is { Kind: not PblEntryKind.DataObject } selected)
+        else if (_selected is { IsDataObject: false } selected)
             Problem = string.Format(CultureInfo.CurrentCulture, Strings.SelectObject_NotComparable, selected.Name);
         else if (_library?.Entries?.Count == 0)
             Problem = string.Format(CultureInfo.CurrentCulture, Strings.SelectObject_NoMatch, _filter);

@@ -406,7 +406,7 @@ public sealed class ThreeWayMergeDocument : DocumentViewModel, IHasChangePositio
             var inChange = false;
             for (var i = 0; i < rows.Count; i++)
             {
-                var changed = rows[i].Kind != RowKind.Equal;
+                var changed = rows[i].Kind != LineChangeKind.Unchanged;
                 if (changed && !inChange)
                     stops.Add(new ChangeStop(side, i, BaseLineAt(rows, i)));
                 inChange = changed;
@@ -478,7 +478,7 @@ public sealed class ThreeWayMergeDocument : DocumentViewModel, IHasChangePositio
         var file2 = Target(File2Path);
         var parse = ParseOptions.FromSettings(_settings);
         var detect = Detect;
-        var options = new CompareOptions
+        var options = new Core.Compare.CompareOptions
         {
             Diff = DiffOptions.FromSettings(_settings),
             SyncModifiedFunctionNames = _settings.PowerBuilder.SyncModifiedFunctionNames
@@ -588,7 +588,7 @@ public sealed class ThreeWayMergeDocument : DocumentViewModel, IHasChangePositio
 
         // The root container shows the whole merged result; a nested one shows its child blocks only.
         return _session[key].ParentKey is null
-            ? (_session.Save(best: true).Text ?? string.Empty).TrimEnd('\r', '\n')
+            ? (_session.Save(forcePartial: true).Text ?? string.Empty).TrimEnd('\r', '\n')
             : ContainerChildOnlyText(key);
     }
 
@@ -1063,7 +1063,7 @@ public sealed class ThreeWayMergeDocument : DocumentViewModel, IHasChangePositio
         // the ancestor mark nothing.
         foreach (var row in LineDiffEngine.Diff(_session[_currentKey].BaseLines, merged, tokenizer: null, options).Rows)
             if (row.NewLine is { } line && line >= 1 && line <= states.Length)
-                states[line - 1] = row.Kind != RowKind.Equal;
+                states[line - 1] = row.Kind != LineChangeKind.Unchanged;
         return states;
     }
 
@@ -1244,7 +1244,7 @@ public sealed class ThreeWayMergeDocument : DocumentViewModel, IHasChangePositio
             return;
         // A strict save comes first; only when it yields no output is a best-effort save tried,
         // and only after confirming any conflicts the user has not yet approved.
-        var result = session.Save(best: false);
+        var result = session.Save(forcePartial: false);
         if (!result.HasOutput)
         {
             // The user is asked again only when the session changed or new conflicts appeared;
@@ -1265,7 +1265,7 @@ public sealed class ThreeWayMergeDocument : DocumentViewModel, IHasChangePositio
             session = _session;
             if (session is null)
                 return;
-            result = session.Save(best: true);
+            result = session.Save(forcePartial: true);
         }
 
         // The revision is taken before writing so an edit made during the write keeps the document

@@ -47,8 +47,8 @@ public partial class CompareSummaryView : UserControl
     internal static bool CompletesRenamePair(IReadOnlyList<ViewModels.SummaryLine> selected, ViewModels.SummaryLine candidate)
         => selected.Count == 1
            && !ReferenceEquals(selected[0], candidate)
-           && (selected[0].Status == ChangeStatus.Del && candidate.Status == ChangeStatus.New
-               || selected[0].Status == ChangeStatus.New && candidate.Status == ChangeStatus.Del);
+           && (selected[0].Status == ChangeStatus.Deleted && candidate.Status == ChangeStatus.New
+               || selected[0].Status == ChangeStatus.New && candidate.Status == ChangeStatus.Deleted);
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
     {

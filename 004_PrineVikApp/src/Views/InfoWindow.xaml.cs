@@ -1,3 +1,4 @@
+using System.Windows;
 using PrineVik.App.Commands;
 using PrineVik.App.Controls;
 using PrineVik.App.Resources;

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.ComponentModel;
 using System.Diagnostics;
 using PrineVik.App.Shell;

@@ -390,7 +390,7 @@ public partial class MainWindow : Window
         switch (startup.Mode)
         {
             // A merge needs both files. The base may be null and is passed on as it is.
-            case StartupMode.Merge when startup.File1 is { } oldFile && startup.File2 is { } latestFile:
+            case StartupMode.ThreeWay when startup.File1 is { } oldFile && startup.File2 is { } latestFile:
                 var merge = new ThreeWayMergeDocument(_model.Settings, oldFile, startup.Base, latestFile)
                 {
                     SaveAsPath = startup.SaveAs,
@@ -398,16 +398,16 @@ public partial class MainWindow : Window
                 };
                 StartMerge(merge);
                 return;
-            case StartupMode.Selection when startup.SelectionFile is { } selectionFile:
+            case StartupMode.LoadFile when startup.SelectionFile is { } selectionFile:
                 CompareSelection(selectionFile);
                 return;
-            // The guard applies to both modes: Fc or Pc with two files is compared directly.
-            case StartupMode.Fc or StartupMode.Pc when startup.File1 is { } oldFile && startup.File2 is { } latestFile:
+            // The guard applies to both modes: TwoWay or Studio with two files is compared directly.
+            case StartupMode.TwoWay or StartupMode.Studio when startup.File1 is { } oldFile && startup.File2 is { } latestFile:
                 Compare(oldFile, latestFile, startup.Detect, startup.SaveAs);
                 return;
-            // Fc given only one file reports the problem and restores nothing. Any other
+            // TwoWay given only one file reports the problem and restores nothing. Any other
             // incomplete mode falls through to the start-up sheet.
-            case StartupMode.Fc when startup.File1 is not null || startup.File2 is not null:
+            case StartupMode.TwoWay when startup.File1 is not null || startup.File2 is not null:
                 _model.StatusText = Strings.Shell_StartupNeedsTwoFiles;
                 return;
         }
@@ -494,7 +494,7 @@ public partial class MainWindow : Window
             case Core.Settings.StartupSheet.FileSelection:
                 OpenFileSelection();
                 break;
-            case Core.Settings.StartupSheet.ThreeWayMerge:
+            case Core.Settings.StartupSheet.ThreeWayCompare:
                 OpenThreeWay();
                 break;
         }
@@ -583,7 +583,7 @@ public partial class MainWindow : Window
     /// Starts a comparison and returns whether one was opened: two libraries, or a folder on either
     /// side, open a summary; anything else opens a two-file comparison tab.
     /// </summary>
-    private bool Compare(string oldPath, string newPath, DetectMode detect = DetectMode.Auto, string? saveAs = null,
+    private bool Compare(string oldPath, string newPath, DetectMode detect = DetectMode.None, string? saveAs = null,
         bool remember = true)
     {
         // A library this install cannot read is refused before the library check, which looks only
@@ -756,7 +756,7 @@ public partial class MainWindow : Window
     {
         // For example, one old file and one new file go straight to a file comparison; two files
         // on either side open a summary.
-        if (Selections.NamesOnePairOfFiles(selection))
+        if (selection.IsSinglePair)
         {
             return Compare(selection.Old[0], selection.New[0], remember: remember);
         }
@@ -795,7 +795,7 @@ public partial class MainWindow : Window
         var newPath = selection.New.Count > 0 ? selection.New[0] : string.Empty;
         // The report is built from the rows the summary hands over, not by comparing the libraries
         // again.
-        var comparison = new LibraryComparison(oldPath, newPath, ObjectCompareMode.Listing,
+        var comparison = new LibraryComparison(oldPath, newPath, ObjectCompareMode.Metadata,
             [.. e.Rows.Select(AsEntry)], e.Counts);
         var report = e.Kind == SummaryReportKind.ChangesOnly
             ? ReportBuilder.ComparisonChanges(comparison, null)
@@ -1310,8 +1310,8 @@ public partial class MainWindow : Window
             Open(new ClipboardCompareDocument(_model.Settings))));
         // Options, help, updates and source-control setup are not behind the licence gate.
         Register(PrineVikCommands.Options, ShowOptions);
-        Register(PrineVikCommands.SetUpTortoiseGit, () => ShowSourceControlSetup(TortoiseClient.Git));
-        Register(PrineVikCommands.SetUpTortoiseSvn, () => ShowSourceControlSetup(TortoiseClient.Svn));
+        Register(PrineVikCommands.SetUpTortoiseGit, () => ShowSourceControlSetup(TortoiseClient.TortoiseGit));
+        Register(PrineVikCommands.SetUpTortoiseSvn, () => ShowSourceControlSetup(TortoiseClient.TortoiseSvn));
         // Focuses the current tab's search box.
         Register(ApplicationCommands.Find, FocusSearchBox, () => SearchBox() is not null);
         Register(PrineVikCommands.FileSelection, Licensed(() => OpenFileSelection()));

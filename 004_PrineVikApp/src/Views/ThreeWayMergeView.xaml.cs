@@ -139,8 +139,11 @@ public partial class ThreeWayMergeView : UserControl {
     void PointAt(int row, int column) {
         // The unsigned cast rejects negative rows and rows past the end in one comparison.
         if (_document == null || (uint)row >= (uint)_document.Rows.Count) return;
-        (var side, var textRow) = _document.Rows[row].Locate((ThreeWayColumn)column);
-        _document.PointAt(side, textRow);
+        var shared = _document.Rows[row];
+        var (side, _) = shared.Locate((ThreeWayColumn)column);
+        // The document is pointed at the row in that side's own rows.
+        if ((side == MergeSide.File1 ? shared.LeftIndex : shared.RightIndex) is { } textRow)
+            _document.PointAt(side, textRow);
     }
 
     void OnCurrentLineRequested(object? sender, EventArgs e) =>
@@ -158,7 +161,7 @@ public partial class ThreeWayMergeView : UserControl {
         if (row < 0) return;
         // Rows changed on both sides show as Both on the minimap, but the caret still goes to one
         // column chosen by the stop's side.
-        var column = stop.Side == MergeSide.Mine ? ThreeWayColumn.Left : ThreeWayColumn.Right;
+        var column = stop.Side == MergeSide.File1 ? ThreeWayColumn.File1 : ThreeWayColumn.File2;
         _pane.MoveCaret(row, (int)column, announce);
     }
 

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using PrineVik.App.ViewModels;
 using PrineVik.Core.Diff;
-using PrineVik.Core.Engines;
 using PrineVik.Core.Hosting;
 using PrineVik.Core.Reporting;
 using PrineVik.Core.Settings;

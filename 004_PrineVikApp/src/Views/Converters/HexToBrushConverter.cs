@@ -25,7 +25,7 @@ public sealed class HexToBrushConverter : IValueConverter {
 				return Unset;
 			}
 		}
-		Rgb rgb = Rgb.Parse(text);
+		Rgb rgb = Rgb.Parse(text, default);
 		return Frozen(Color.FromRgb(rgb.R, rgb.G, rgb.B));
 	}
 

@@ -12,7 +12,7 @@ public sealed class LineKindToIconConverter : IValueConverter {
 	public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
 		value is LineChangeKind kind ? kind switch {
 			LineChangeKind.Added => MergeIcon.New,
-			LineChangeKind.Removed => MergeIcon.Deleted,
+			LineChangeKind.Deleted => MergeIcon.Deleted,
 			LineChangeKind.Modified => MergeIcon.Modified,
 			_ => MergeIcon.None,
 		} : MergeIcon.None;

@@ -141,7 +141,7 @@ public static class LicenceCommands
                 Write(service, result.Status, args, format);
                 return 0;
 
-            case ActivationOutcome.AlreadyActiveElsewhere:
+            case ActivationOutcome.ActiveElsewhere:
                 CliOutput.Error(
                     "LICENSE_ACTIVE_ELSEWHERE",
                     $"The licence is active on another machine: {Describe(result.Other!)}.",
@@ -157,11 +157,11 @@ public static class LicenceCommands
                 // service's detail or "no reason given".
                 var (problem, fix) = result.Outcome switch
                 {
-                    ActivationOutcome.Rejected => ("The licensing service knows no licence with this key.", "Check the key, as it was sent to you, and try again."),
+                    ActivationOutcome.UnknownKey => ("The licensing service knows no licence with this key.", "Check the key, as it was sent to you, and try again."),
                     ActivationOutcome.Suspended => ("This licence is suspended.", "Write to support@licensing.example."),
                     ActivationOutcome.Expired => ("This licence's subscription has ended.", "Renew the subscription, then run 'prinevik-cli license status' to verify the licence again."),
-                    ActivationOutcome.TrialAlreadyUsed => ("This machine has already had a trial, and a machine can hold one trial only.", "Activate a subscription licence instead."),
-                    ActivationOutcome.NoUsableIdentity => ("This computer or Windows user cannot be identified, so it cannot be activated.", "Write to support@licensing.example."),
+                    ActivationOutcome.TrialUsed => ("This machine has already had a trial, and a machine can hold one trial only.", "Activate a subscription licence instead."),
+                    ActivationOutcome.NoFingerprint => ("This computer or Windows user cannot be identified, so it cannot be activated.", "Write to support@licensing.example."),
                     _ => ($"The licensing service refused the activation ({result.Detail ?? "no reason given"}).", "Write to support@licensing.example."),
                 };
                 CliOutput.Error("LICENSE_REQUIRED", problem, fix, format);
@@ -224,27 +224,28 @@ public static class LicenceCommands
         var subject = ci ? "The CI licence" : "This machine's licence";
 
         // Arms are tried in order. The trial arm must stay above the general Expired arm, and the
-        // CI Lapsed arm above the general Lapsed arm, or those cases would get the wrong message.
+        // CI Unverified arm above the general Unverified arm, or those cases would get the wrong
+        // message.
         return status.State switch
         {
-            LicenceState.Missing => ("prinevik-cli needs a licence, and this machine has none.", NoLicenceHint),
+            LicenceState.None => ("prinevik-cli needs a licence, and this machine has none.", NoLicenceHint),
             LicenceState.Expired when status.Details?.Kind == LicenceKind.Trial
                 => ($"This machine's trial ended{On(status.Details?.Expiry)}.", BuyHint),
             LicenceState.Expired
                 => ($"{subject} has expired{On(status.Details?.Expiry)}.", "Renew the subscription, then run 'prinevik-cli license status' to verify the licence again."),
             LicenceState.Suspended
                 => ($"{subject} is suspended.", "Write to support@licensing.example."),
-            LicenceState.MovedElsewhere
+            LicenceState.Moved
                 => (status.MovedTo is { } moved ? $"This machine's licence was moved to another machine, \"{moved}\"." : "This machine's licence was moved to another machine.",
                     "Run 'prinevik-cli license activate <key> --take-over' to move it back here."),
-            LicenceState.Lapsed when ci
+            LicenceState.Unverified when ci
                 => ("The CI licence file has passed the end of its validity.", "Ask for a renewed licence file, and give it in its place."),
-            LicenceState.Lapsed
+            LicenceState.Unverified
                 => ($"{subject} has not been verified online for 7 days{Since(status.Details?.Issued)}.", "Connect to the Internet and run 'prinevik-cli license status'."),
             _ => status.Problem switch
             {
                 LicenceProblem.IssuedInFuture => ($"{subject} was issued in the future: this computer's clock is wrong.", "Set the clock right and try again."),
-                LicenceProblem.WrongMachine => (
+                LicenceProblem.OtherMachine => (
                     "The stored licence was activated on another computer or for another Windows user.",
                     "Activate this machine with 'prinevik-cli license activate <key>', or give a CI licence in PRINEVIK_LICENSE or PRINEVIK_LICENSE_FILE."),
                 _ when ci => (
@@ -298,8 +299,7 @@ public static class LicenceCommands
         if (output.IsJson)
         {
             output.Json(result, LicenceJsonContext.Default.LicenceResult);
-            // The result of Commit is not used, here or in the text branch.
-            _ = output.Commit();
+            output.Commit();
             return;
         }
 
@@ -336,7 +336,7 @@ public static class LicenceCommands
         {
             output.Line($"Hint:     {Explain(status).Hint}");
         }
-        _ = output.Commit();
+        output.Commit();
     }
 
     private static LicenceResult ToResult(LicenceService service, LicenceStatus status)
@@ -344,11 +344,11 @@ public static class LicenceCommands
         var details = status.Details;
 
         return new LicenceResult(
-            Version: 1,
+            SchemaVersion: 1,
             State: Camel(status.State.ToString()),
-            Problem: status.State == LicenceState.Valid || status.Problem == LicenceProblem.None ? null : Camel(status.Problem.ToString()),
+            Reason: status.State == LicenceState.Valid || status.Problem == LicenceProblem.None ? null : Camel(status.Problem.ToString()),
             Source: status.Source switch { LicenceSource.Machine => "machine", LicenceSource.CiLicence => "ciLicence", _ => "none" },
-            InstanceName: service.Instance.Name,
+            Instance: service.Instance.Name,
             Holder: details?.Holder,
             Kind: details is null ? null : Camel(details.Kind.ToString()),
             BetaChannel: details?.BetaChannel ?? false,
@@ -363,8 +363,8 @@ public static class LicenceCommands
         value?.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
 
     /// <summary>
-    /// This needs a non-empty name, and enum names are never empty. For example "MovedElsewhere"
-    /// becomes "movedElsewhere". Only the first character changes, so "CiLicence" becomes
+    /// This needs a non-empty name, and enum names are never empty. For example "IssuedInFuture"
+    /// becomes "issuedInFuture". Only the first character changes, so "CiLicence" becomes
     /// "ciLicence".
     /// </summary>
     private static string Camel(string name) =>
