@@ -10,7 +10,11 @@ namespace PrineVik.Tests;
 /// </summary>
 internal static class Ci
 {
-    public static (int Code, string Out, string Err) Run(string dir, params string[] args)
+    public static (int Code, string Out, string Err) Run(string dir, params string[] args) => Program("prinevik-ci", dir, args);
+
+    /// <summary>One of the programs as a process; <paramref name="environment"/> adjusts its variables.</summary>
+    public static (int Code, string Out, string Err) Program(string program, string dir, string[] args,
+        Action<IDictionary<string, string?>>? environment = null)
     {
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
@@ -18,7 +22,8 @@ internal static class Ci
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "prinevik-ci.dll"));
+        environment?.Invoke(start.Environment);
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
         foreach (var arg in args) start.ArgumentList.Add(arg);
         using var process = Process.Start(start)!;
         var error = process.StandardError.ReadToEndAsync();

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using PrineVik.Cli;
@@ -50,25 +49,12 @@ public sealed class CliCommandTests : IDisposable
     private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
 
     /// <summary>prinevik-cli as a process, with a licence store of its own in an empty folder.</summary>
-    private (int Code, string Out, string Err) Run(params string[] args)
+    private (int Code, string Out, string Err) Run(params string[] args) => Ci.Program("prinevik-cli", _dir, args, environment =>
     {
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            WorkingDirectory = _dir,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        start.Environment["LOCALAPPDATA"] = _dir;
-        start.Environment.Remove("PRINEVIK_LICENSE");
-        start.Environment.Remove("PRINEVIK_LICENSE_FILE");
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "prinevik-cli.dll"));
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output, error.Result);
-    }
+        environment["LOCALAPPDATA"] = _dir;
+        environment.Remove("PRINEVIK_LICENSE");
+        environment.Remove("PRINEVIK_LICENSE_FILE");
+    });
 
     [Fact]
     public void Gate_refuses_a_gated_command_on_this_unlicensed_machine_but_not_help_or_schema()
