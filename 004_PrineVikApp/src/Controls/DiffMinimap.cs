@@ -100,7 +100,9 @@ public sealed class DiffMinimap : FrameworkElement
         {
             var kind = _rows[i].Kind;
             if (kind == LineChangeKind.Unchanged) continue;
-            drawingContext.DrawRectangle(_brushes.Marker(kind), null,
+            // A row both sides of a merge changed is outlined as well, so it stands apart from a row
+            // one side changed.
+            drawingContext.DrawRectangle(_brushes.Marker(kind), kind == LineChangeKind.Both ? _brushes.Caret : null,
                 new Rect(1, i * perRow, Math.Max(0, width - 2), Math.Max(LeastMark, perRow)));
         }
 

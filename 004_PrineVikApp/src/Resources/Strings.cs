@@ -2008,6 +2008,16 @@ internal static class Strings
     public static string Info_Close => Get("Info_Close");
 
     /// <summary>
+    /// The product's name as the About page's wordmark shows it.
+    /// </summary>
+    public static string Info_Wordmark => Get("Info_Wordmark");
+
+    /// <summary>
+    /// The words before the licence link on the About page.
+    /// </summary>
+    public static string Info_LicencePrefix => Get("Info_LicencePrefix");
+
+    /// <summary>
     /// The shortcuts window's title.
     /// </summary>
     public static string Info_ShortcutsTitle => Get("Info_ShortcutsTitle");
