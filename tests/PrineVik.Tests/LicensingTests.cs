@@ -17,7 +17,7 @@ public sealed class LicensingTests : IDisposable
         () => new string('a', 64), name => name == LicenceService.LicenceVariable ? ciLicence : null);
 
     [Fact]
-    public async Task EmptyStore_IsNone_WithNoNetworkCall()
+    public async Task Empty_store_is_none_with_no_network_call()
     {
         var service = Service();
 
@@ -30,7 +30,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public void CiLicence_ThatIsNotACertificate_IsInvalidMalformed()
+    public void CI_licence_that_is_not_a_certificate_is_invalid_and_malformed()
     {
         var status = Service(ciLicence: "not a certificate").Status();
 
@@ -39,7 +39,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task MachineFile_SignedByAnotherKey_IsRefused_AndClearedWithoutACall()
+    public async Task Machine_file_signed_by_another_key_is_refused_and_cleared_without_a_call()
     {
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var encoded = Convert.ToBase64String("{}"u8.ToArray());
@@ -57,7 +57,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task Activation_ReplySignedByAnotherKey_IsNotBelieved()
+    public async Task Activation_reply_signed_by_another_key_is_not_believed()
     {
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         _http.Answer = request =>
@@ -83,7 +83,7 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
-    public async Task TermsApproval_IsKeptOnTheMachine_AndNotSentWithoutALicence()
+    public async Task Terms_approval_is_kept_on_the_machine_and_not_sent_without_a_licence()
     {
         var approval = new TermsApproval("2.1",
             new DateTimeOffset(2025, 3, 1, 10, 0, 0, TimeSpan.FromHours(2)),

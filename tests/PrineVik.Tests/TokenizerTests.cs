@@ -17,14 +17,14 @@ public class TokenizerTests
     }
 
     [Fact]
-    public void RegistryNamesPickTheirOwnTokenizer()
+    public void Registry_names_pick_their_own_tokenizer()
     {
         foreach (var name in ParserRegistry.LanguageNames)
             Assert.Equal(name, ParserRegistry.TokenizerByName(name)!.Language);
     }
 
     [Fact]
-    public void PlainTextGivesTheInlineDiffWholeWords()
+    public void Plain_text_gives_the_inline_diff_whole_words()
     {
         var state = TokenizerState.Initial;
         var tokens = PlainTextTokenizer.Instance.Tokenize("ab_1, c", ref state);
@@ -36,7 +36,7 @@ public class TokenizerTests
     }
 
     [Fact]
-    public void IniReadsSectionsKeysAndComments()
+    public void Ini_reads_sections_keys_and_comments()
     {
         var lines = Lex(IniTokenizer.Instance, "; note", " [Main] ", "key = a=b ", "loose words");
         Assert.Equal([(Comment, "; note")], lines[0]);
@@ -46,7 +46,7 @@ public class TokenizerTests
     }
 
     [Fact]
-    public void DataWindowReadsAttributesAndCarriesAnOpenString()
+    public void DataWindow_reads_attributes_and_carries_an_open_string()
     {
         var lines = Lex(DataWindowTokenizer.Instance,
             "text(band=header x=12 text=\"a ~\"b~\"\" font.face='Arial')",
@@ -64,7 +64,7 @@ public class TokenizerTests
     }
 
     [Fact]
-    public void JavaScriptReadsRegexDivisionAndComments()
+    public void JavaScript_reads_regex_division_and_comments()
     {
         var lines = Lex(JavaScriptTokenizer.Instance,
             "let r = /a[/]b/g, q = x / 2; o.delete(1) /* c",
@@ -79,7 +79,7 @@ public class TokenizerTests
     }
 
     [Fact]
-    public void JavaScriptTemplateLiteralSpansLinesWithNestedExpressions()
+    public void JavaScript_template_literal_spans_lines_with_nested_expressions()
     {
         var lines = Lex(JavaScriptTokenizer.Instance,
             "f = `a ${ {k: `b${x}`}.k } c",
@@ -93,7 +93,7 @@ public class TokenizerTests
     }
 
     [Fact]
-    public void RegistryParsesDataWindowAndIniIntoSections()
+    public void Registry_parses_DataWindow_and_ini_into_sections()
     {
         var srd = ParserRegistry.Parse(Source(
             "$PBExportHeader$d_emp.srd",
