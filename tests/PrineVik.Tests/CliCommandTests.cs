@@ -69,10 +69,11 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
-    public void License_status_reports_no_licence_and_activate_wants_a_key()
+    public void License_status_reports_no_licence_deactivate_succeeds_and_activate_wants_a_key()
     {
         var (code, output, _) = Run("license", "status", "--format", "json");
         Assert.Equal((5, "none", "production"), (code, Json(output).GetProperty("state").GetString(), Json(output).GetProperty("instance").GetString()));
+        Assert.Equal(0, Run("license", "deactivate").Code);
         Assert.Equal(2, Run("license", "activate").Code);
     }
 
@@ -145,6 +146,18 @@ public sealed class CliCommandTests : IDisposable
         Assert.Contains("return a + b + 0", output);
         Assert.DoesNotContain("of_sub", output);
         Assert.Throws<ArgumentParseException>(() => Handle("report", "script", P("old.sru"), P("new.sru")));
+    }
+
+    [Fact]
+    public void Report_full_shows_the_whole_file_and_changes_only_what_changed()
+    {
+        var full = Handle("report", "full", P("old.sru"), P("new.sru"), "--report-format", "csv");
+        var changes = Handle("report", "changes", P("old.sru"), P("new.sru"), "--report-format", "csv");
+
+        Assert.Equal((0, 0), (full.Code, changes.Code));
+        Assert.Contains("TriggerEvent", full.Out);
+        Assert.DoesNotContain("TriggerEvent", changes.Out);
+        Assert.Contains("return a - b", changes.Out);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public sealed record LineDiffResult(IReadOnlyList<DiffRow> Rows, int Added, int 
     /// </summary>
     public IReadOnlyList<DiffHunk> ToHunks(int context)
     {
-        context = Math.Max(0, context);
+        context = Math.Clamp(context, 0, Rows.Count);
         List<DiffHunk> hunks = [];
         int index = 0;
         while (index < Rows.Count)

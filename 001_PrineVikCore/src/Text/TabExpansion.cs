@@ -70,13 +70,6 @@ public sealed class TabExpansion
     {
         if (IsIdentity) return displayColumn;
         int index = Array.BinarySearch(_columns, displayColumn);
-        if (index >= 0)
-        {
-            // Several entries can share a column only at the end; take the first.
-            while (index > 0 && _columns[index - 1] == displayColumn) index--;
-            return index;
-        }
-
-        return Math.Max(0, ~index - 1);
+        return index >= 0 ? index : Math.Max(0, ~index - 1);
     }
 }

@@ -39,8 +39,7 @@ public static class WindowMemory
         ArgumentNullException.ThrowIfNull(window);
         ArgumentException.ThrowIfNullOrEmpty(key);
 
-        // A placement that would put the window off every screen is not used.
-        if (WindowPlacementStore.Load(key, Scope) is { } saved && Fits(saved))
+        if (WindowPlacementStore.Load(key, Scope) is { } saved)
         {
             window.WindowStartupLocation = WindowStartupLocation.Manual;
             window.Left = saved.X;
@@ -86,12 +85,4 @@ public static class WindowMemory
             WindowPlacementStore.Reset(entry, Scope);
         }
     }
-
-    /// <summary>Whether the placement lies on the virtual screen with a usable size.</summary>
-    private static bool Fits(WindowPlacement placement) =>
-        placement.Width >= PaneLayout.Least && placement.Height >= PaneLayout.Least
-        && placement.X + placement.Width > SystemParameters.VirtualScreenLeft
-        && placement.Y + placement.Height > SystemParameters.VirtualScreenTop
-        && placement.X < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth
-        && placement.Y < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight;
 }

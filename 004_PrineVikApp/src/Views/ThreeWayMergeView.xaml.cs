@@ -139,11 +139,8 @@ public partial class ThreeWayMergeView : UserControl {
     void PointAt(int row, int column) {
         // The unsigned cast rejects negative rows and rows past the end in one comparison.
         if (_document == null || (uint)row >= (uint)_document.Rows.Count) return;
-        var shared = _document.Rows[row];
-        var (side, _) = shared.Locate((ThreeWayColumn)column);
-        // The document is pointed at the row in that side's own rows.
-        if ((side == MergeSide.File1 ? shared.LeftIndex : shared.RightIndex) is { } textRow)
-            _document.PointAt(side, textRow);
+        (var side, var textRow) = _document.Rows[row].Locate((ThreeWayColumn)column);
+        _document.PointAt(side, textRow);
     }
 
     void OnCurrentLineRequested(object? sender, EventArgs e) =>
