@@ -119,6 +119,12 @@ public sealed class CiCommandTests : IDisposable
         Assert.Equal("renamed-unchanged", Json(paired.Out).GetProperty("entries")[0].GetProperty("status").GetString());
         var unpaired = Run("compare-lib", "a", "b", "--pair", "w_main.srw=w_none.srw", "--format", "json");
         Assert.Equal((2, "ENTRY_NOT_FOUND"), (unpaired.Code, Ci.ErrorCode(unpaired.Err)));
+
+        // A library cut short inside a folder is left out with a note; the rest is compared.
+        File.WriteAllBytes(Path.Combine(_dir, "a", "cut.pbl"), File.ReadAllBytes(Path.Combine(_dir, "old.pbl"))[..3000]);
+        var cut = Run("compare-lib", "a", "b");
+        Assert.Equal(1, cut.Code);
+        Assert.Contains("cut.pbl is not a PowerBuilder library", cut.Out);
     }
 
     [Fact]

@@ -101,6 +101,10 @@ public sealed class CliCommandTests : IDisposable
         Assert.Equal((0, 2), (code, Json(output).GetProperty("fileCount").GetInt32()));
         Assert.Equal(Body, File.ReadAllText(P("raw/n_calc.sru")));
         Assert.Equal(700, new FileInfo(P("raw/w_main.win")).Length);
+
+        // Entry names after the library select those entries alone.
+        Assert.Equal(0, Handle("extract", P("ui.pbl"), "w_main.win", "-d", P("one")).Code);
+        Assert.Equal(["w_main.win"], Directory.GetFiles(P("one")).Select(Path.GetFileName));
     }
 
     [Fact]

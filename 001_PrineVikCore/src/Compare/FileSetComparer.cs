@@ -464,9 +464,9 @@ public static class FileSetComparer
         {
             if (_open.TryGetValue(path, out PblContainer? container)) return container;
             PblContainer? opened = null;
-            try { opened = PblContainer.Open(path); }
-            // A file that cannot be opened is remembered as null.
-            catch (Exception ex) when (ex is PblException or IOException or UnauthorizedAccessException) { }
+            // A file that cannot be opened, or whose entry tree cannot be read, is remembered as null.
+            try { opened = PblContainer.Open(path); _ = opened.SortedEntries; }
+            catch (Exception ex) when (ex is PblException or IOException or UnauthorizedAccessException) { opened?.Dispose(); opened = null; }
             // Failures are cached as null too, so a bad file is tried only once per run rather
             // than at each lookup.
             _open[path] = opened;

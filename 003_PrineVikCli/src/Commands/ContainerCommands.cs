@@ -171,7 +171,8 @@ public static class ContainerCommands
 
         using var container = OpenContainer(primary.ContainerPath);
 
-        var selected = ResolveSelection(primary, container).ToList();
+        // A library named alone stands for all its entries only when no entry names follow it.
+        var selected = primary.IsContainerEntry || positional.Count == 1 ? ResolveSelection(primary, container).ToList() : [];
         foreach (var extra in positional.Skip(1))
         {
             // Further patterns always apply to the first address's container, whatever container
