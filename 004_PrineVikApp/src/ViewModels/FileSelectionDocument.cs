@@ -153,12 +153,6 @@ public sealed class FileSelectionDocument : DocumentViewModel
         }
     }
 
-    /// <summary>Takes a path off one side.</summary>
-    public void Remove(SelectionSide side, string path)
-    {
-        (side == SelectionSide.Old ? Old : New).Remove(path);
-    }
-
     /// <summary>Exchanges the two sides.</summary>
     public void Swap()
     {
