@@ -249,6 +249,8 @@ public static class SummaryCommands
             // rewrite: true keeps the progress on one updating line instead of one line per
             // update.
             CliOutput.Progress($"{stage} {value.Done}/{value.Total}", rewrite: true);
+            // The last update ends the line, so what follows on stderr starts on a line of its own.
+            if (value.Stage == FileSetCompareStage.Comparing && value.Done >= value.Total) CliOutput.Progress(string.Empty);
         }
     }
 }
