@@ -339,7 +339,7 @@ public sealed class CompareSummaryDocument : DocumentViewModel
     /// <summary>
     /// Any compare type other than the two named ones maps to the parsed (hybrid) mode.
     /// </summary>
-    private ObjectCompareMode Mode => _settings.PowerBuilder.ObjectCompareType switch
+    internal ObjectCompareMode Mode => _settings.PowerBuilder.ObjectCompareType switch
     {
         ObjectCompareType.Metadata => ObjectCompareMode.Metadata,
         ObjectCompareType.Binary => ObjectCompareMode.Binary,

@@ -795,7 +795,7 @@ public partial class MainWindow : Window
         var newPath = selection.New.Count > 0 ? selection.New[0] : string.Empty;
         // The report is built from the rows the summary hands over, not by comparing the libraries
         // again.
-        var comparison = new LibraryComparison(oldPath, newPath, ObjectCompareMode.Metadata,
+        var comparison = new LibraryComparison(oldPath, newPath, source.Mode,
             [.. e.Rows.Select(AsEntry)], e.Counts);
         var report = e.Kind == SummaryReportKind.ChangesOnly
             ? ReportBuilder.ComparisonChanges(comparison, null)
