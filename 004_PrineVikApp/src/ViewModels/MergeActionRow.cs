@@ -36,16 +36,9 @@ public sealed class MergeActionRow : ObservableObject
 
     public string Description => Action.Description;
 
-    public MergeActionKind Kind => Action.Kind;
-
-    public bool IsConflict => Action.IsConflict;
-
     /// <summary>A conflict no side, block choice or hand edit has settled yet.</summary>
     public bool IsUnresolvedConflict => Action.IsConflict
         && _session.UnresolvedConflicts.Any(conflict => string.Equals(conflict.Key, Key, StringComparison.OrdinalIgnoreCase));
-
-    /// <summary>The side taken for the whole item; None while none is.</summary>
-    public MergeSide Resolution => _session.ResolutionOf(Key);
 
     public MergeState State => _session.StateOf(Key);
 
@@ -61,7 +54,6 @@ public sealed class MergeActionRow : ObservableObject
     public void Refresh()
     {
         Raise(nameof(IsUnresolvedConflict));
-        Raise(nameof(Resolution));
         Raise(nameof(State));
         Raise(nameof(Icon));
     }

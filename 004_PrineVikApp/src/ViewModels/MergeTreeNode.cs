@@ -25,9 +25,6 @@ public sealed class MergeTreeNode : ObservableObject
 
     public string Name => Action.Name;
 
-    /// <summary>Unchanged, auto-mergeable or a conflict.</summary>
-    public MergeActionKind Kind => Action.Kind;
-
     /// <summary>The node above this one; null for the root.</summary>
     public MergeTreeNode? Parent { get; private set; }
 
