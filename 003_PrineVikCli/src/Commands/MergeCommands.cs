@@ -42,7 +42,7 @@ public static class MergeCommands
         // nothing is written even on a clean merge.
         var outputPath = args.GetValue("output", "merged");
         var forcePartial = args.HasFlag("force-partial");
-        var detect = ParseDetect(args.GetValue("detect"));
+        var detect = CompareArguments.ParseDetect(args.GetValue("detect"));
         var options = ParseOptions.Default;
         var compareOptions = new CompareOptions
         {
@@ -211,16 +211,4 @@ public static class MergeCommands
 
     private static string Object(string address, string instead)
         => InputGuard.RequireObject(address, instead);
-
-    /// <summary>
-    /// Matching is case-insensitive. An absent flag means no detection, F chooses by first
-    /// extension, and H chooses by export header.
-    /// </summary>
-    private static DetectMode ParseDetect(string? value) => value?.ToUpperInvariant() switch
-    {
-        null => DetectMode.None,
-        "F" => DetectMode.FirstExtension,
-        "H" => DetectMode.Header,
-        _ => throw new ArgumentParseException($"Unknown detect mode '{value}'. Expected F or H."),
-    };
 }

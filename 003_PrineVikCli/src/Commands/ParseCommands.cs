@@ -29,7 +29,7 @@ public static class ParseCommands
         }
 
         var address = EntryAddress.Parse(InputGuard.RequireObject(args.Positional[1], "run 'prinevik-cli list' to see what a library holds"));
-        var detect = ParseDetect(args.GetValue("detect"));
+        var detect = CompareArguments.ParseDetect(args.GetValue("detect"));
         // With --lines, each node's text lines are printed under it, in both the text and JSON
         // forms.
         var structureLines = args.HasFlag("lines");
@@ -144,7 +144,7 @@ public static class ParseCommands
             }
 
             var address = EntryAddress.Parse(InputGuard.RequireObject(args.Positional[1], "tokenise one entry of it"));
-            var detect = ParseDetect(args.GetValue("detect"));
+            var detect = CompareArguments.ParseDetect(args.GetValue("detect"));
             var (document, _) = Load(address, ParseOptions.Default, detect);
             text = document.Source;
             // --lang overrides the tokenizer the parser chose for the document.
@@ -241,14 +241,6 @@ public static class ParseCommands
         => ParserRegistry.TokenizerByName(language)
             ?? throw new ArgumentParseException($"Unknown language '{language}'. "
                 + $"Expected one of: {string.Join(", ", ParserRegistry.LanguageNames)}");
-
-    private static DetectMode ParseDetect(string? value) => value?.ToUpperInvariant() switch
-    {
-        null => DetectMode.None,
-        "F" => DetectMode.FirstExtension,
-        "H" => DetectMode.Header,
-        _ => throw new ArgumentParseException($"Unknown detect mode '{value}'. Expected F or H."),
-    };
 
     /// <summary>
     /// Each flag turns off one normalisation or turns on one ignore rule over the defaults. The
