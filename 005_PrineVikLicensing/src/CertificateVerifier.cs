@@ -118,7 +118,7 @@ public sealed partial class CertificateVerifier
     /// ECDSA P-256 with SHA-256 over the UTF-8 bytes of <paramref name="signed"/>; the signature is
     /// base64 of a DER sequence.
     /// </remarks>
-    private bool SignatureVerifies(string signed, string signature)
+    internal bool SignatureVerifies(string signed, string signature)
     {
         byte[] raw;
         try { raw = Convert.FromBase64String(signature); }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace PrineVik.Licensing;
@@ -34,11 +33,12 @@ internal sealed partial class ResponseVerifier
 
     private readonly LicensingInstance _instance;
     private readonly TimeProvider _clock;
+    // Replies are signed as certificates are, with the same key.
+    private readonly CertificateVerifier _signatures;
 
     public ResponseVerifier(LicensingInstance instance, TimeProvider clock)
     {
-        ArgumentNullException.ThrowIfNull(instance);
-        ArgumentNullException.ThrowIfNull(clock);
+        _signatures = new CertificateVerifier(instance, clock);
         _instance = instance;
         _clock = clock;
     }
@@ -69,7 +69,7 @@ internal sealed partial class ResponseVerifier
                      $"host: {_instance.ApiBase.Authority}\n" +
                      $"date: {date}\n" +
                      $"digest: {digest}";
-        if (!SignatureVerifies(signed, signature)) return ResponseProblem.BadSignature;
+        if (!_signatures.SignatureVerifies(signed, signature)) return ResponseProblem.BadSignature;
 
         // Only a signed date is compared with this machine's clock.
         if (!DateTimeOffset.TryParseExact(date, "r", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var sent)
@@ -77,16 +77,6 @@ internal sealed partial class ResponseVerifier
             return ResponseProblem.Stale;
 
         return ResponseProblem.None;
-    }
-
-    private bool SignatureVerifies(string signed, string signature)
-    {
-        byte[] raw;
-        try { raw = Convert.FromBase64String(signature); }
-        catch (FormatException) { return false; }
-
-        using var key = _instance.CreateVerificationKey();
-        return key.VerifyData(Encoding.UTF8.GetBytes(signed), raw, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
     }
 
     /// <summary>The <c>name="value"</c> pairs of a signature header.</summary>
