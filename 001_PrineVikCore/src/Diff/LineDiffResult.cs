@@ -18,6 +18,8 @@ public sealed record LineDiffResult(IReadOnlyList<DiffRow> Rows, int Added, int 
         context = Math.Clamp(context, 0, Rows.Count);
         List<DiffHunk> hunks = [];
         int index = 0;
+        // Old and new lines in the rows before `counted`; hunks start further on each time.
+        int counted = 0, oldBefore = 0, newBefore = 0;
         while (index < Rows.Count)
         {
             if (Rows[index].Kind == LineChangeKind.Unchanged)
@@ -35,22 +37,21 @@ public sealed record LineDiffResult(IReadOnlyList<DiffRow> Rows, int Added, int 
             }
 
             int end = Math.Min(Rows.Count, last + context + 1);
-            hunks.Add(Hunk(start, end));
+            for (; counted < start; counted++)
+            {
+                if (Rows[counted].OldLine is not null) oldBefore++;
+                if (Rows[counted].NewLine is not null) newBefore++;
+            }
+
+            hunks.Add(Hunk(start, end, oldBefore, newBefore));
             index = end;
         }
 
         return hunks;
     }
 
-    private DiffHunk Hunk(int start, int end)
+    private DiffHunk Hunk(int start, int end, int oldBefore, int newBefore)
     {
-        int oldBefore = 0, newBefore = 0;
-        for (int i = 0; i < start; i++)
-        {
-            if (Rows[i].OldLine is not null) oldBefore++;
-            if (Rows[i].NewLine is not null) newBefore++;
-        }
-
         List<DiffRow> rows = [];
         int oldLength = 0, newLength = 0;
         for (int i = start; i < end; i++)
