@@ -37,10 +37,7 @@ public static class DocumentComparer
         // Only nodes with content on at least one side are counted, and a node opted out of
         // navigation is left out; the opt-out is read from the new side when present, else the old
         // side.
-        var counts = ChangeCounts.Of(root.DescendantsAndSelf()
-            .Where(n => (n.Old?.HasContent ?? false) || (n.New?.HasContent ?? false))
-            .Where(n => (n.New ?? n.Old)?.IncludeInNavigationAndCounts != false)
-            .Select(n => n.Status));
+        var counts = ChangeCounts.Of(DocumentComparison.ContentNodes(root).Select(n => n.Status));
         return new DocumentComparison(old, @new, root, counts, diagnostics, options);
     }
 

@@ -22,7 +22,9 @@ public sealed record DocumentComparison(
         => document.Diagnostics.Select(d => new InputDiagnostic(side, d.Code, d.Message));
 
     /// <summary>The nodes the counts are taken over: those with content that navigation includes.</summary>
-    public IEnumerable<NodeComparison> ContentNodes() => Root.DescendantsAndSelf()
+    public IEnumerable<NodeComparison> ContentNodes() => ContentNodes(Root);
+
+    internal static IEnumerable<NodeComparison> ContentNodes(NodeComparison root) => root.DescendantsAndSelf()
         .Where(n => (n.Old?.HasContent ?? false) || (n.New?.HasContent ?? false))
         .Where(n => (n.New ?? n.Old)?.IncludeInNavigationAndCounts != false);
 
