@@ -199,7 +199,7 @@ public partial class MainWindow : Window
     }
     internal string? OpenAtExitFile
     {
-        get => _openAtExitFile;
+        get => _openAtExitFile ?? LastSelection.OpenAtExitPath;
         set => _openAtExitFile = value;
     }
     private void OnClosing(object? sender, CancelEventArgs e)
