@@ -25,6 +25,10 @@ public sealed class FileSelectionDocument : DocumentViewModel
     // What a loaded selection carried besides its lists, kept so saving it again loses nothing.
     private string? _description;
     private IReadOnlyDictionary<string, string> _renamedPairs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+    private string? _selectedOld;
+    private string? _selectedNew;
+    // The side whose list was last given a selected file: the file under the cursor.
+    private SelectionSide _cursor;
 
     /// <param name="lastSelectionFile">Where the last compared selection is kept; null for the
     /// default place. The sheet starts with that selection.</param>
@@ -40,6 +44,9 @@ public sealed class FileSelectionDocument : DocumentViewModel
         SaveAsCommand = new RelayCommand(SaveAs, () => !IsEmpty);
         AddFilesCommand = new RelayCommand(parameter => AddFiles(SideOf(parameter)));
         AddFolderCommand = new RelayCommand(parameter => AddFolder(SideOf(parameter)));
+        RemoveCommand = new RelayCommand(Remove, () => SelectedOld is not null || SelectedNew is not null);
+        MoveUpCommand = new RelayCommand(() => Move(-1), () => CanMove(-1));
+        MoveDownCommand = new RelayCommand(() => Move(1), () => CanMove(1));
 
         Commands[ApplicationCommands.Save] = SaveCommand;
         Commands[ApplicationCommands.SaveAs] = SaveAsCommand;
@@ -89,6 +96,29 @@ public sealed class FileSelectionDocument : DocumentViewModel
 
     /// <summary>Adds a folder to the side named by the parameter.</summary>
     public RelayCommand AddFolderCommand { get; }
+
+    /// <summary>Takes the selected files of both sides back out of the selection.</summary>
+    public RelayCommand RemoveCommand { get; }
+
+    /// <summary>Moves the file under the cursor up one row in its own side.</summary>
+    public RelayCommand MoveUpCommand { get; }
+
+    /// <summary>Moves the file under the cursor down one row in its own side.</summary>
+    public RelayCommand MoveDownCommand { get; }
+
+    /// <summary>The file selected in the old side's list.</summary>
+    public string? SelectedOld
+    {
+        get => _selectedOld;
+        set { if (SetProperty(ref _selectedOld, value) && value is not null) _cursor = SelectionSide.Old; }
+    }
+
+    /// <summary>The file selected in the new side's list.</summary>
+    public string? SelectedNew
+    {
+        get => _selectedNew;
+        set { if (SetProperty(ref _selectedNew, value) && value is not null) _cursor = SelectionSide.New; }
+    }
 
     /// <summary>The selection file this was loaded from or last saved to; null when there is none.</summary>
     public string? Path
@@ -161,6 +191,31 @@ public sealed class FileSelectionDocument : DocumentViewModel
         New.Clear();
         Add(SelectionSide.Old, @new);
         Add(SelectionSide.New, old);
+    }
+
+    private void Remove()
+    {
+        if (SelectedOld is { } old) Old.Remove(old);
+        if (SelectedNew is { } @new) New.Remove(@new);
+    }
+
+    private (ObservableCollection<string> List, int Index) Cursor()
+    {
+        var (list, selected) = _cursor == SelectionSide.Old ? (Old, SelectedOld) : (New, SelectedNew);
+        return (list, selected is null ? -1 : list.IndexOf(selected));
+    }
+
+    private bool CanMove(int by)
+    {
+        var (list, index) = Cursor();
+        return index >= 0 && index + by >= 0 && index + by < list.Count;
+    }
+
+    // The collection's own Move keeps the file selected and marks the sheet changed.
+    private void Move(int by)
+    {
+        var (list, index) = Cursor();
+        if (CanMove(by)) list.Move(index, index + by);
     }
 
     /// <summary>

@@ -160,7 +160,7 @@ public sealed class LibraryDocument : DocumentViewModel
         IEnumerable<LibraryEntry> source = _all;
         if (_sourceOnly)
         {
-            source = source.Where(static e => e.Kind == PblEntryKind.Source);
+            source = source.Where(static e => e.Kind != PblEntryKind.Resource);
         }
         if (_search.Length > 0)
         {
@@ -337,8 +337,8 @@ public sealed class LibraryDocument : DocumentViewModel
 /// <param name="Modified">When the entry was last modified, in UTC.</param>
 public sealed record LibraryEntry(string Name, string Type, PblEntryKind Kind, long Size, DateTime Modified, string Comment)
 {
-    /// <summary>A DataWindow object's source, which is what can be picked to compare.</summary>
-    public bool IsDataObject => Kind == PblEntryKind.Source && PblEntryClassifier.ObjectType(Name) == "DataWindow";
+    /// <summary>An object's source, which is what can be picked to compare, unlike its compiled form.</summary>
+    public bool IsDataObject => Kind == PblEntryKind.Source;
 
     public string SizeText => Size.ToString("N0", CultureInfo.CurrentCulture);
     /// <summary>

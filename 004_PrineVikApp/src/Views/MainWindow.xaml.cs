@@ -755,13 +755,14 @@ public partial class MainWindow : Window
     private bool Route(FileSelection selection, bool remember = true)
     {
         // For example, one old file and one new file go straight to a file comparison; two files
-        // on either side open a summary.
-        if (selection.IsSinglePair)
+        // on either side, or a library or folder, open a summary of the selection as saved.
+        if (selection.IsSinglePair && !selection.Old.Concat(selection.New).Any(path => IsLibrary(path) || Directory.Exists(path)))
         {
             return Compare(selection.Old[0], selection.New[0], remember: remember);
         }
-        // A summary does not take the remember flag and never adds a recent entry itself.
-        return OpenSummary(selection);
+        // A summary does not take the remember flag and never adds a recent entry itself; it
+        // refuses a foreign library as Compare does.
+        return !ForeignLibrary([.. selection.Old, .. selection.New]) && OpenSummary(selection);
     }
     /// <summary>
     /// Opens the summary for one selection and returns whether it was opened.
