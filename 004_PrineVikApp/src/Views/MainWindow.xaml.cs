@@ -479,7 +479,7 @@ public partial class MainWindow : Window
         {
             // A file path set on the window takes precedence over the default open-at-exit
             // location.
-            var saved = LastSelection.Load(_openAtExitFile ?? LastSelection.OpenAtExitPath);
+            var saved = LastSelection.Load(OpenAtExitFile);
             // A saved selection with both sides empty is ignored, and the start-up sheet opens
             // instead.
             if (saved is not null && (saved.Old.Count > 0 || saved.New.Count > 0))
