@@ -50,16 +50,13 @@ public sealed record CompareTarget(string Path, string? Entry = null)
             throw new PblException($"Entry '{Entry}' not found in {Path}.");
 
         // Requires the whole entry to be in the file.
-        if (entry.DataLength <= container.FileLength)
+        try
         {
-            try
-            {
-                container.EnsureComplete(entry);
-            }
-            catch (PblException exception)
-            {
-                throw new IOException(exception.Message, exception);
-            }
+            container.EnsureComplete(entry);
+        }
+        catch (PblException exception)
+        {
+            throw new IOException(exception.Message, exception);
         }
 
         // Source entries are rebuilt as export text; every other kind returns its raw payload
