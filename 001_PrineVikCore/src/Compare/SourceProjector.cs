@@ -203,6 +203,7 @@ public static class SourceProjector
         return node.Kind == NodeKind.KeyFeatures
             || node.IsSemanticDetail
             || node.SourceFragments.Count > 0
+            || (node.SourceOrder != int.MaxValue && node.SourceSliceLines.Count > 0)
             || (document.SourceSpansAreExact
                 && Located(node)
                 && node.HasContent)
