@@ -324,7 +324,7 @@ public sealed class MergeItem
         var targets = new List<MergeItem> { this };
         if (includeChildren)
             targets.AddRange(DescendantsAndSelf().Skip(1)
-                .Where(d => d.EffectiveStatus != ChangeStatus.Unchanged));
+                .Where(d => d.EffectiveStatus != ChangeStatus.Unchanged || (!old && d.IsHandEdited)));
         // Nothing is pushed when every target already stands at the wanted side with no typing, so
         // a repeated command leaves no empty undo step.
         if (targets.TrueForAll(p => p.StandsAt(old)))
