@@ -1010,6 +1010,7 @@ public static class MergedSourceWriter
                     "\n" + string.Join('\n', composed), 1, false));
             }
         }
+        var placedHere = new List<MergedFragment>();
         foreach (var insertion in insertions)
         {
             var index = insertion.StartLine - region.Start;
@@ -1023,7 +1024,7 @@ public static class MergedSourceWriter
                 && OpenerEnd(region.Members, insertion.StartLine,
                     source[..(original[1] - 1)]) is { } openerAt)
             {
-                consumed.Add(insertion);
+                placedHere.Add(insertion);
                 edits.Add(new Edit(
                     openerAt, openerAt,
                     string.Join('\n', insertion.Lines) + "\n"
@@ -1032,7 +1033,7 @@ public static class MergedSourceWriter
             }
             // The insertion is marked as placed here before the duplicate check, so one already
             // contained in a changed member is neither written again here nor by Insertions.
-            consumed.Add(insertion);
+            placedHere.Add(insertion);
             if (region.Members.Exists(member =>
                 member.Changed && member.Lines.Count > insertion.Lines.Count
                 && Contains(member.Lines, insertion.Lines)))
@@ -1064,6 +1065,7 @@ public static class MergedSourceWriter
             cursor = edit.End;
         }
         output.Append(source, cursor, source.Length - cursor);
+        consumed.UnionWith(placedHere);
         // An empty result composes to no lines, not to one empty line, so Replacement removes the
         // region.
         return output.Length == 0
