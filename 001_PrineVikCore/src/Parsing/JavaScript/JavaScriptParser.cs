@@ -133,7 +133,8 @@ public sealed class JavaScriptParser : ISourceParser
                 var name = MatchFunction(lines[li], sig, i);
                 if (name is null) continue;
 
-                int end = FindBodyEnd(lines, lineTokens, li);
+                // An arrow whose expression body opens no brace on its own line ends on that line.
+                int end = IsExpressionArrow(lines[li], sig, i) ? li : FindBodyEnd(lines, lineTokens, li);
                 // With no closing brace found, the span collapses to the start line alone, so the
                 // rest of the file stays top level.
                 int endLine = end < 0 ? li : end;
@@ -193,6 +194,24 @@ public sealed class JavaScriptParser : ISourceParser
                 && line[tokens[k].Start] is '='
                 && line[tokens[k + 1].Start] is '>')
             {
+                return true;
+            }
+        }
+
+        return false;
+    }
+
+    private static bool IsExpressionArrow(string line, List<Token> tokens, int i)
+    {
+        if (tokens[i].Class is not TokenClass.Operator || tokens[i].Text(line) is not "=") return false;
+        for (int k = i + 1; k < tokens.Count - 2; k++)
+        {
+            if (tokens[k].Class is TokenClass.Operator
+                && line[tokens[k].Start] is '='
+                && line[tokens[k + 1].Start] is '>')
+            {
+                for (int b = k + 2; b < tokens.Count; b++)
+                    if (tokens[b].Class is TokenClass.Punctuation && line[tokens[b].Start] is '{') return false;
                 return true;
             }
         }
