@@ -95,9 +95,9 @@ public sealed class XmlDocumentParser : ISourceParser
     /// </summary>
     private static bool NestsTooDeep(string text)
     {
-        // DTDs are prohibited and no resolver is set, so this check loads no external entities. A
-        // document containing a DTD throws here and is then handled by the full parse.
-        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
+        // DTDs are parsed as in the full parse, so a document containing a DTD is checked too. No
+        // resolver is set, so this check loads no external entities.
+        var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Parse, XmlResolver = null };
         try
         {
             using var stringReader = new StringReader(text);
