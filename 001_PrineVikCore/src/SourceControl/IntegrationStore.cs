@@ -30,7 +30,7 @@ public sealed class IntegrationStore
     {
         ArgumentNullException.ThrowIfNull(record);
 
-        var file = Load();
+        var file = Load(forUpdate: true);
         // Removing before adding keeps at most one record per client, even if the file held
         // duplicates.
         file.Records.RemoveAll(existing => existing.Client == record.Client);
@@ -41,7 +41,7 @@ public sealed class IntegrationStore
     /// <summary>Drops the record while leaving the registry untouched.</summary>
     public void Forget(TortoiseClient client)
     {
-        var file = Load();
+        var file = Load(forUpdate: true);
         // Nothing is rewritten when no record matched, so forgetting an unknown client leaves the
         // file untouched.
         if (file.Records.RemoveAll(existing => existing.Client == client) > 0)
@@ -50,7 +50,11 @@ public sealed class IntegrationStore
         }
     }
 
-    private IntegrationsFile Load()
+    /// <param name="forUpdate">
+    /// Set before a rewrite: a file that cannot be read then throws, so the rewrite never drops
+    /// the records it could not read.
+    /// </param>
+    private IntegrationsFile Load(bool forUpdate = false)
     {
         try
         {
@@ -63,8 +67,8 @@ public sealed class IntegrationStore
             return JsonSerializer.Deserialize(text, IntegrationsJsonContext.Default.IntegrationsFile)
                 ?? new IntegrationsFile();
         }
-        catch (Exception exception) when (exception is IOException or JsonException
-            or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is JsonException
+            || (!forUpdate && exception is IOException or UnauthorizedAccessException))
         {
             // A damaged file reads as empty rather than blocking the user: the
             // registry remains the truth, and the next write replaces the file.
