@@ -81,9 +81,10 @@ public static class TortoiseIntegration
             var current = registry.ReadUser(client.ToolsKey(entry.Kind), entry.Extension);
             var exists = consumers.TryGetValue((entry.Kind, entry.Extension), out var prior);
 
-            // An existing record keeps its original Previous, so repeated runs never replace the
-            // user's own value with one of prinevik's commands.
-            var priorRecord = exists ? prior!.Previous : current;
+            // An existing record keeps its original Previous while the live value is still one of
+            // ours, so repeated runs never replace the user's own value with one of prinevik's
+            // commands; a value changed since then becomes the new Previous.
+            var priorRecord = exists && current == prior!.Written ? prior.Previous : current;
 
             // A value can change under us between runs - another client, IT policy, or
             // the user by hand. Only a value still one of ours is treated as a leftover;
