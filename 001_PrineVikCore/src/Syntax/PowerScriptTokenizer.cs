@@ -131,7 +131,8 @@ public sealed class PowerScriptTokenizer : ITokenizer
                 continue;
             }
 
-            if (c is '(' or ')' or '[' or ']' or '{' or '}' or ',' or ';' or ':' or '.')
+            if ((c is '(' or ')' or '[' or ']' or '{' or '}' or ',' or ';' or ':' or '.') &&
+                !(c is ':' && i + 1 < line.Length && line[i + 1] is ':'))
             {
                 tokens.Add(new Token(TokenClass.Punctuation, i, 1));
                 i++;
