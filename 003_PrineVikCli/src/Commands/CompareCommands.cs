@@ -133,7 +133,8 @@ public static class CompareCommands
         ChangeStatus.New => "[new]     ",
         ChangeStatus.Deleted => "[deleted] ",
         ChangeStatus.Modified => "[modified]",
-        _ => "[same]    ",
+        ChangeStatus.Unchanged => "[same]    ",
+        _ => $"[{CompareArguments.StatusText(status)}]".PadRight(10),
     };
 
     // ----- JSON -----
