@@ -278,11 +278,6 @@ public static class ContainerCommands
     /// </summary>
     private static void EnsureComplete(PblContainer container, PblEntry entry)
     {
-        // An entry whose data length exceeds the file's length is not checked here; this check
-        // alone makes no error for it.
-        if (entry.DataLength > container.FileLength)
-            return;
-
         try
         {
             container.EnsureComplete(entry);
