@@ -300,11 +300,12 @@ public sealed class ShellViewModel : ObservableObject
         Documents.RemoveAt(index);
 
         // Single-document mode falls back to the owner, or else the primary.
-        Active = SingleDocument && owner != null
-            ? (Documents.Contains(owner) ? owner : _sdiPrimary!)
-            : Documents.Count == 0
-                ? null
-                : Documents[Math.Min(index, Documents.Count - 1)];
+        if (ReferenceEquals(document, _active))
+            Active = SingleDocument && owner != null
+                ? (Documents.Contains(owner) ? owner : _sdiPrimary!)
+                : Documents.Count == 0
+                    ? null
+                    : Documents[Math.Min(index, Documents.Count - 1)];
         return true;
     }
 
