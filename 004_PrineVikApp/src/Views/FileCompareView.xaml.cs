@@ -32,7 +32,17 @@ public partial class FileCompareView : UserControl
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
-        Loaded += (_, _) => Restore();
+        Loaded += (_, _) =>
+        {
+            Restore();
+
+            // Unloaded detached the document; a view loaded again with the same data context
+            // gets no DataContextChanged, so it attaches here.
+            if (_document == null)
+            {
+                OnDataContextChanged(this, default);
+            }
+        };
 
         // Remember runs before Detach because it reads the live column width, which is only
         // meaningful while the view is still laid out.
