@@ -29,6 +29,13 @@ public partial class ReportView : System.Windows.Controls.UserControl
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         ThemeManager.ThemeChanged += OnThemeChanged;
+        Loaded += (_, _) =>
+        {
+            // A view loaded again after an unload restores its theme and document subscriptions.
+            ThemeManager.ThemeChanged -= OnThemeChanged;
+            ThemeManager.ThemeChanged += OnThemeChanged;
+            OnDataContextChanged(this, default);
+        };
         Unloaded += (_, _) =>
         {
             ThemeManager.ThemeChanged -= OnThemeChanged;
