@@ -28,7 +28,10 @@ public partial class ThreeWayMergeView : UserControl {
         DataContextChanged += OnDataContextChanged;
         // The layout is read on every load. A view loaded again picks up sizes saved when it was
         // last unloaded.
-        Loaded += (_, _) => Restore();
+        Loaded += (_, _) => {
+            Restore();
+            if (_document == null) OnDataContextChanged(this, default);
+        };
         Unloaded += (_, _) => { Remember(); Detach(); };
         MergedEditor.CommandBindings.Add(new CommandBinding(ApplicationCommands.Undo,
             (_, e) => Run(e, d => d.Undo()), (_, e) => Offer(e, d => d.CanUndo)));
