@@ -426,15 +426,8 @@ public static class FileSetComparer
         }
     }
 
-    private static void EnsureWhole(PblContainer container, PblEntry entry)
-    {
-        // An entry claiming more data than the whole file holds is not loaded whole; the comparer
-        // gets it as it stands.
-        if (entry.DataLength <= container.FileLength)
-        {
-            container.EnsureComplete(entry);
-        }
-    }
+    private static void EnsureWhole(PblContainer container, PblEntry entry) =>
+        container.EnsureComplete(entry);
 
     private static bool Readable(CompareTarget target, ContainerCache containers)
     {
