@@ -118,5 +118,22 @@ public class TokenizerTests
         Assert.Equal(["[A]", "y=2"], ini.Root.Children[1].Lines);
     }
 
+    [Fact]
+    public void JavaScript_expression_arrow_ends_on_its_own_line()
+    {
+        var js = ParserRegistry.Parse(Source("const twice = x => x * 2;", "function add(a, b) {", "  return a + b;", "}"), PbFileType.JavaScript);
+        var functions = js.Root.Children.Single(c => c.Kind == NodeKind.Group).Children;
+        Assert.Equal(["add", "twice"], functions.Select(f => f.Name).Order());
+    }
+
+    [Fact]
+    public void Xml_nesting_past_the_limit_is_compared_as_text_even_with_a_DTD()
+    {
+        var depth = PrineVik.Core.Parsing.Xml.XmlDocumentParser.MaxElementDepth + 1;
+        var nested = string.Concat(Enumerable.Repeat("<a>", depth)) + string.Concat(Enumerable.Repeat("</a>", depth));
+        var xml = ParserRegistry.Parse(Source("<!DOCTYPE a>", nested), PbFileType.Xml, new ParseOptions { ParseXmlStructure = true });
+        Assert.True(xml.UsedFallback);
+    }
+
     static SourceText Source(params string[] lines) => SourceText.FromString(string.Join("\n", lines), PbTextEncoding.Utf8);
 }
