@@ -108,6 +108,16 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
+    public void A_library_cut_short_of_an_entry_is_an_IO_error_for_extract_and_compare()
+    {
+        var library = new PblBuilder(PblFlavour.Ansi) { BreakChainOf = "w_big.win" }.Add("w_big.win", new byte[20_000]).Build();
+        File.WriteAllBytes(P("cut.pbl"), library[..10_000]);
+
+        Assert.Equal("IO_ERROR", Assert.Throws<CliInputException>(() => Handle("extract", P("cut.pbl") + "!*", "-d", P("cut"))).Code);
+        Assert.Throws<IOException>(() => new PrineVik.Core.Compare.CompareTarget(P("cut.pbl"), "w_big.win").Read());
+    }
+
+    [Fact]
     public void Compare_exits_1_on_a_difference_and_0_for_a_library_entry_equal_to_its_export()
     {
         var (code, output) = Handle("compare", P("old.sru"), P("new.sru"), "--format", "json");
