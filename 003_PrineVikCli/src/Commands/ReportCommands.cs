@@ -24,7 +24,7 @@ public static class ReportCommands
         }
 
         var kind = args.Positional[1].ToLowerInvariant();
-        var outputPath = args.GetValue("output", "o2");
+        var outputPath = args.GetValue("output");
         // Resolved before the kind is validated so the format error wins over later checks; an
         // explicit --report-format beats the output extension.
         var format = ParseFormat(args.GetValue("report-format"), outputPath, output.IsJson);
