@@ -38,7 +38,7 @@ public sealed class FreeMap
         var seen = new HashSet<long>();
         // A chain longer than its own file can describe only arises from corruption,
         // and without this bound one such file walks this loop until we run out of memory.
-        var maxLength = (container.FileLength - container.ContainerStart + PblFormat.BlockSize - 1) / PblFormat.BlockSize / 4032 + 1;
+        var maxLength = (container.FileLength - container.ContainerStart + PblFormat.BlockSize - 1) / PblFormat.BlockSize / PblFormat.FreeBits + 1;
 
         var offset = container.FreeListHead;
         while (offset != 0)

@@ -101,7 +101,7 @@ public static class PblValidator
     private static void MarkFixedBlocks(PblContainer container, HashSet<long> usedBlocks)
     {
         var header = container.ContainerStart;
-        for (var offset = header; offset < header + HeaderSize(container.Flavour); offset += 512L)
+        for (var offset = header; offset < header + HeaderSize(container.Flavour); offset += PblFormat.BlockSize)
             usedBlocks.Add(offset);
         usedBlocks.Add(container.FreeListHead);
     }
@@ -126,7 +126,7 @@ public static class PblValidator
                         "Node reached twice — the directory tree contains a cycle.", offset));
                 continue;
             }
-            if (offset % 512L != 0)
+            if (offset % PblFormat.BlockSize != 0)
             {
                 findings.Add(new("OFFSET_ALIGNMENT", PblFindingSeverity.Error,
                     "Node offset is not a multiple of 512.", offset));
@@ -150,8 +150,8 @@ public static class PblValidator
             nodes.Add(node);
             // A node spans six 512-byte blocks, so all six are recorded as in use, not just the
             // block holding the signature.
-            for (var block = 0; block < 6; block++)
-                usedBlocks.Add(offset + block * 512L);
+            for (var block = 0; block < PblFormat.NodeBlockCount; block++)
+                usedBlocks.Add(offset + block * PblFormat.BlockSize);
 
             // Right is pushed before left so the stack pops the left subtree first; the order
             // changes only the order of findings, not which ones are found.
@@ -191,7 +191,7 @@ public static class PblValidator
 
         // Bound offsets are relative to the node start; below 32 falls in the node's fixed header
         // and 3072 or more runs past the entry area.
-        if (boundOffset < 32 || boundOffset >= 3072)
+        if (boundOffset < PblFormat.NodeEntryAreaOffset || boundOffset >= PblFormat.NodeSize)
         {
             findings.Add(new("NODE_BOUND_OFFSET", PblFindingSeverity.Error,
                 $"{label} ({boundOffset}) is outside the entry area.", node.Offset));
@@ -269,14 +269,14 @@ public static class PblValidator
             return;
         }
 
-        var buffer = new byte[512];
+        var buffer = new byte[PblFormat.BlockSize];
         var visited = new HashSet<long>();
         var payload = 0L;
         var offset = (long)entry.DataOffset;
 
         while (offset != 0)
         {
-            if (offset % 512L != 0)
+            if (offset % PblFormat.BlockSize != 0)
             {
                 findings.Add(new("OFFSET_ALIGNMENT", PblFindingSeverity.Error,
                     "Data chain offset is not a multiple of 512.", offset, entry.Name));
@@ -321,10 +321,10 @@ public static class PblValidator
             var fragment = BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(8));
             // A data block holds at most 502 payload bytes; a larger fragment count cannot be
             // trusted, so the walk stops rather than adding it to the total.
-            if (fragment > 502)
+            if (fragment > PblFormat.DataPayloadMax)
             {
                 findings.Add(new("CHAIN_BLOCK_LENGTH", PblFindingSeverity.Error,
-                    $"DAT* declares {fragment} payload bytes, more than the {502} a "
+                    $"DAT* declares {fragment} payload bytes, more than the {PblFormat.DataPayloadMax} a "
                     + $"block holds.", offset, entry.Name));
                 return;
             }
@@ -360,7 +360,7 @@ public static class PblValidator
         // The block count past the container start is rounded up, so a trailing partial block
         // still counts; 1300 bytes after the start give 3 blocks, and bits 3 and above lie past
         // end of file.
-        var eof = (container.FileLength - container.ContainerStart + 512L - 1) / 512L;
+        var eof = (container.FileLength - container.ContainerStart + PblFormat.BlockSize - 1) / PblFormat.BlockSize;
         var beyond = 0;
         for (var i = 0; i < map.Capacity; i++)
             if (map[i] && i >= eof)
@@ -378,7 +378,7 @@ public static class PblValidator
                 continue;
             // Bit numbers count 512-byte blocks from the container start, so offsets before it
             // cannot be mapped and are handled apart.
-            var bit = (offset - container.ContainerStart) / 512L;
+            var bit = (offset - container.ContainerStart) / PblFormat.BlockSize;
             // A used block past the bitmap's capacity has no bit to mark it, so it counts as
             // unmarked.
             if (bit >= map.Capacity || !map[(int)bit])
