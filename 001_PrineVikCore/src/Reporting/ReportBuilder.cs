@@ -46,8 +46,7 @@ public static class ReportBuilder
             .. CountProperties(counts),
             .. options.Properties
         ];
-        string[] columns = EntryColumns;
-        ReportTable table = new(columns, [.. entries.Select(EntryRow)]);
+        ReportTable table = new(EntryColumns, [.. entries.Select(EntryRow)]);
         ReportSection section = new("Entries", null, null, table, []);
         ReportMetadata metadata = new(
             options.OldLabel ?? comparison.OldContainer,
@@ -84,8 +83,7 @@ public static class ReportBuilder
             .. CountProperties(counts),
             .. options.Properties
         ];
-        string[] columns = EntryColumns;
-        ReportTable table = new(columns, [.. rows.Select(SummaryRowOf)]);
+        ReportTable table = new(EntryColumns, [.. rows.Select(SummaryRowOf)]);
         List<ReportSection> sections =
         [
             new("Entries", null, null, table, [])
@@ -94,8 +92,7 @@ public static class ReportBuilder
         // empty table.
         if (comparison.Notes.Count > 0)
         {
-            string[] noteColumns = NoteColumns;
-            ReportTable noteTable = new(noteColumns, [.. comparison.Notes.Select(n =>
+            ReportTable noteTable = new(NoteColumns, [.. comparison.Notes.Select(n =>
                 new ReportTableRow([
                     n.Side == ComparisonSide.Old ? "Old" : "New",
                     n.Name,
@@ -139,8 +136,7 @@ public static class ReportBuilder
         properties.Add(new ReportProperty("Missing", Number(counts.Missing)));
         properties.Add(new ReportProperty("Lists or folders not read", Number(run.Unverified)));
         properties.AddRange(options.Properties);
-        string[] columns = LibraryColumns;
-        ReportTable table = new(columns, [.. run.Libraries.Select(LibraryRow)]);
+        ReportTable table = new(LibraryColumns, [.. run.Libraries.Select(LibraryRow)]);
         List<ReportSection> sections =
         [
             new("Libraries", null, null, table, [])
@@ -155,9 +151,8 @@ public static class ReportBuilder
         // The Findings section is likewise left out when no library reported any finding.
         if (findings.Count > 0)
         {
-            string[] findingColumns = FindingColumns;
             sections.Add(new ReportSection("Findings", null, null,
-                new ReportTable(findingColumns, findings), []));
+                new ReportTable(FindingColumns, findings), []));
         }
         if (run.Notes.Count > 0)
         {
