@@ -64,13 +64,13 @@ public static class ValidateCommand
             CheckChains = !args.HasFlag("no-chains"),
             CheckBitmap = !args.HasFlag("no-bitmap"),
         };
-        var output_path = args.GetValue("output");
+        var outputPath = args.GetValue("output");
         // The rendition is worked out from the options before any input is checked, so a bad
         // '--report-format' or '--output' name fails first.
-        var rendition = Rendition(args.GetValue("report-format"), output_path);
+        var rendition = Rendition(args.GetValue("report-format"), outputPath);
         // Without '--output' a report goes to standard output, and under JSON that stream already
         // carries the result payload.
-        if (rendition is not null && output_path is null && output.IsJson)
+        if (rendition is not null && outputPath is null && output.IsJson)
         {
             throw new ArgumentParseException("--report-format needs --output under --format json: standard output is the payload.");
         }
@@ -83,11 +83,11 @@ public static class ValidateCommand
         var plan = LibraryVerifier.Plan(positional);
 
         // Refused before any library is opened: the report may not overwrite an input.
-        if (output_path is not null)
+        if (outputPath is not null)
         {
             // The guard gets the handed paths, every list file the plan read and every library it
             // found, so none of them can be the report target.
-            OutputGuard.EnsureDestination(output_path, [.. positional, .. plan.Lists, .. plan.Libraries.Select(l => l.Path)]);
+            OutputGuard.EnsureDestination(outputPath, [.. positional, .. plan.Lists, .. plan.Libraries.Select(l => l.Path)]);
         }
 
         // Every handed path stood for a library, and this one produced none - a name that matched nothing on disk,
@@ -116,9 +116,9 @@ public static class ValidateCommand
             var document = ReportBuilder.LibraryVerification(
                 run,
                 ReportOptions.Default with { Footer = CliTool.Current.Footer });
-            if (output_path is not null)
+            if (outputPath is not null)
             {
-                ReportWriters.Save(document, output_path, rendered);
+                ReportWriters.Save(document, outputPath, rendered);
             }
             else
             {
@@ -137,9 +137,9 @@ public static class ValidateCommand
         }
 
         WriteText(run, output);
-        if (output_path is not null)
+        if (outputPath is not null)
         {
-            output.Line("Report written to " + output_path + ".");
+            output.Line("Report written to " + outputPath + ".");
         }
 
         return exit;
