@@ -957,7 +957,7 @@ public static class MergedSourceWriter
             {
                 var unmatched = new List<string>();
                 unmatched.AddRange(member.Lines.Skip(block.NewStart).Take(block.NewLength));
-                var composed = (IReadOnlyList<string>)new System.Collections.ObjectModel.ReadOnlyCollection<string>(unmatched);
+                var composed = new System.Collections.ObjectModel.ReadOnlyCollection<string>(unmatched);
                 // When a block keeps its line count, each line is replaced within its matched
                 // range only. Indentation, trailing text and line breaks stay in place.
                 if (block.OldLength == block.NewLength)
