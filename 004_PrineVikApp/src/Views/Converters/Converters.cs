@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using PrineVik.App.Controls;
 
-namespace PrineVik.App.Velmelin;
+namespace PrineVik.App.Views.Converters;
 
 /// <summary>
 /// The visibility converters the information and verification windows use by <c>x:Static</c>.
