@@ -176,14 +176,15 @@ public sealed class JavaScriptParser : ISourceParser
 
         if (tokens[i].Class is TokenClass.Operator && tokens[i].Text(line) is "=" && i >= 1)
         {
-            if (tokens[i - 1].Class is TokenClass.Identifier && HasArrow(line, tokens, i + 1))
+            if (tokens[i - 1].Class is TokenClass.Identifier && ArrowAt(line, tokens, i + 1) >= 0)
                 return tokens[i - 1].Text(line);
         }
 
         return null;
     }
 
-    private static bool HasArrow(string line, List<Token> tokens, int from)
+    /// <returns>The index of the arrow's "=" token, or -1 when there is none.</returns>
+    private static int ArrowAt(string line, List<Token> tokens, int from)
     {
         // Stops one short of the end because each test looks at the next token too.
         for (int k = from; k < tokens.Count - 1; k++)
@@ -194,29 +195,22 @@ public sealed class JavaScriptParser : ISourceParser
                 && line[tokens[k].Start] is '='
                 && line[tokens[k + 1].Start] is '>')
             {
-                return true;
+                return k;
             }
         }
 
-        return false;
+        return -1;
     }
 
     private static bool IsExpressionArrow(string line, List<Token> tokens, int i)
     {
         if (tokens[i].Class is not TokenClass.Operator || tokens[i].Text(line) is not "=") return false;
-        for (int k = i + 1; k < tokens.Count - 2; k++)
-        {
-            if (tokens[k].Class is TokenClass.Operator
-                && line[tokens[k].Start] is '='
-                && line[tokens[k + 1].Start] is '>')
-            {
-                for (int b = k + 2; b < tokens.Count; b++)
-                    if (tokens[b].Class is TokenClass.Punctuation && line[tokens[b].Start] is '{') return false;
-                return true;
-            }
-        }
-
-        return false;
+        // The body starts on this line after the arrow, and none of its tokens opens a brace.
+        int arrow = ArrowAt(line, tokens, i + 1);
+        if (arrow < 0 || arrow + 2 >= tokens.Count) return false;
+        for (int b = arrow + 2; b < tokens.Count; b++)
+            if (tokens[b].Class is TokenClass.Punctuation && line[tokens[b].Start] is '{') return false;
+        return true;
     }
 
     private static int FindBodyEnd(
