@@ -222,9 +222,8 @@ public sealed class ThreeWayMergeSession
     public void Apply(string key)
     {
         _ = this[key];
-        // The previous state is kept and only the flag is set.  A hand edit still wins in Decided,
-        // since Edited stays as it was.
-        Push(key, State(key) with { Applied = true });
+        // The previous state is kept, with the flag set and any hand edit cleared.
+        Push(key, State(key) with { Applied = true, Edited = null });
     }
 
     /// <summary>
@@ -927,7 +926,7 @@ public sealed class ThreeWayMergeSession
                     lines[create.Key], dropped.Name, true, false, menu);
 
                 // Drifted means the merged script disagrees with the base and also with whether
-                // the control's properties are kept.  Only controls the base declared can drift.
+                // the control's properties are kept.  Only declared controls can drift.
                 if (dropped.Declares && mergedWith != savedWith && mergedWith != dropped.InMerged)
                 {
                     edited.Add(dropped.Name);
@@ -973,13 +972,13 @@ public sealed class ThreeWayMergeSession
     private ControlConsistency.Control Describe(MergeAction control, Dictionary<string, IReadOnlyList<string>> lines)
     {
         var properties = Properties(control);
-        // InSource means the control has a properties element in some version; Declares means the
-        // base had one.
+        // InSource means the base, whose text is written, had a properties element; Declares means
+        // the control has one in some version.
         return new ControlConsistency.Control(
             ControlConsistency.NameFromKey(control.Key),
-            InSource: properties is not null,
+            InSource: properties?.BaseNode is not null,
             InMerged: properties is not null && lines[properties.Key].Count > 0,
-            Declares: properties?.BaseNode is not null);
+            Declares: properties is not null);
     }
 
     private MergeAction? Properties(MergeAction control) =>
