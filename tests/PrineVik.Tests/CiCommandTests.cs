@@ -103,6 +103,22 @@ public sealed class CiCommandTests : IDisposable
     }
 
     [Fact]
+    public void Validate_report_counts_a_damaged_library_and_leaves_those_never_opened_blank()
+    {
+        var damaged = Ci.Library("x");
+        damaged.BreakChainOf = "w_main.win";
+        damaged.Write(Path.Combine(_dir, "damaged.pbl"));
+        File.WriteAllText(Path.Combine(_dir, "junk.pbl"), "not a library");
+        File.WriteAllText(Path.Combine(_dir, "app.pbt"), "appname \"app\";\r\nLibList \"gone.pbl\";\r\n");
+
+        Run("validate", "damaged.pbl", "junk.pbl", "app.pbt", "--output", "v.csv");
+        var rows = File.ReadAllLines(Path.Combine(_dir, "v.csv"));
+        Assert.StartsWith("Libraries,damaged,damaged.pbl,1,0,", rows[1]);
+        Assert.StartsWith("Libraries,unreadable,junk.pbl,,,", rows[2]);
+        Assert.StartsWith("Libraries,missing,gone.pbl,,,", rows[3]);
+    }
+
+    [Fact]
     public void Compare_lib_exits_on_difference_and_honours_its_options()
     {
         Assert.Equal(0, Run("compare-lib", "old.pbl", "same.pbl").Code);
@@ -125,6 +141,19 @@ public sealed class CiCommandTests : IDisposable
         var cut = Run("compare-lib", "a", "b");
         Assert.Equal(1, cut.Code);
         Assert.Contains("cut.pbl is not a PowerBuilder library", cut.Out);
+    }
+
+    [Fact]
+    public void Compare_lib_notes_a_compiled_form_set_aside_for_its_source()
+    {
+        foreach (var side in new[] { "o", "n" })
+            new PblBuilder(PblFlavour.Ansi).Add("n_calc.sru", "global type n_calc from nonvisualobject\r\nend type\r\n")
+                .Write(Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, side)).FullName, "app.pbl"));
+        new PblBuilder(PblFlavour.Ansi).Add("n_calc.udo", new byte[600]).Write(Path.Combine(_dir, "o", "shared.pbd"));
+
+        var (code, output, _) = Run("compare-lib", "o", "n", "--format", "json");
+        var note = Assert.Single(Json(output).GetProperty("notes").EnumerateArray());
+        Assert.Equal((0, "compiled-set-aside"), (code, note.GetProperty("kind").GetString()));
     }
 
     [Fact]

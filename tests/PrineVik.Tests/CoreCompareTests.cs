@@ -1,6 +1,7 @@
 using System.Text;
 using PrineVik.Core.Compare;
 using PrineVik.Core.Diff;
+using PrineVik.Core.Hosting;
 using PrineVik.Core.Parsing;
 using PrineVik.Core.Text;
 
@@ -63,5 +64,12 @@ public class CoreCompareTests
         Assert.True(utf16.HasByteOrderMark);
         Assert.Equal(["$PBExportHeader$w.srw", "// ü"], utf16.Lines);
         Assert.Equal("\n", utf16.NewLine);
+    }
+
+    [Fact]
+    public void Startup_two_names_do_not_overrule_a_given_File2()
+    {
+        var startup = StartupArguments.Parse(["-File2", "x.sru", "a.sru", "b.sru"]);
+        Assert.Equal((StartupMode.None, null, "x.sru"), (startup.Mode, startup.File1, startup.File2));
     }
 }

@@ -143,11 +143,11 @@ public static class FileSetComparer
 
         if (oldSetAside.Count > 0)
             notes.Add(new FileSetNote(
-                FileSetNoteKind.EntryWithConflictingDuplicates, ComparisonSide.Old, oldSetAside[0].Name,
+                FileSetNoteKind.CompiledSetAside, ComparisonSide.Old, oldSetAside[0].Name,
                 new List<string>(oldSetAside.Select(t => t.ToString())).AsReadOnly()));
         if (newSetAside.Count > 0)
             notes.Add(new FileSetNote(
-                FileSetNoteKind.EntryWithConflictingDuplicates, ComparisonSide.New, newSetAside[0].Name,
+                FileSetNoteKind.CompiledSetAside, ComparisonSide.New, newSetAside[0].Name,
                 new List<string>(newSetAside.Select(t => t.ToString())).AsReadOnly()));
 
         // Rows are sorted once at the end, so their order never depends on which loop produced

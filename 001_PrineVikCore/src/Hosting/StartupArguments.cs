@@ -289,7 +289,8 @@ public sealed record StartupArguments
 
         // The two unswitched arguments of a compare are the files compared.
         // Only where no switch has already said which file is which.
-        if (result.Mode == StartupMode.None && positional.Count >= 2 && result.File1 is null)
+        if (result.Mode == StartupMode.None && positional.Count >= 2 && result.File1 is null
+            && result.File2 is null)
         {
             result = result with { Mode = StartupMode.TwoWay, File1 = positional[0], File2 = positional[1] };
         }

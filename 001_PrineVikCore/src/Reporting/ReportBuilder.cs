@@ -173,9 +173,9 @@ public static class ReportBuilder
         {
             LibraryVerificationText.State(library.State),
             library.Path,
-            library.State is LibraryState.Damaged or LibraryState.Unreadable
+            library.State is LibraryState.Unreadable or LibraryState.Missing
                 ? string.Empty : Number(library.ErrorCount),
-            library.State is LibraryState.Damaged or LibraryState.Unreadable
+            library.State is LibraryState.Unreadable or LibraryState.Missing
                 ? string.Empty : Number(library.WarningCount),
             LibraryVerificationText.FirstFinding(library)
         }, null);

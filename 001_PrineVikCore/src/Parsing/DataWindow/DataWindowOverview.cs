@@ -72,7 +72,7 @@ internal static class DataWindowOverview
 
         node.AddLine($"bands: {(bands.Count == 0 ? "(none)" : string.Join(", ", bands))}", null);
         node.AddLine($"presentation objects: {presentationObjects.ToString(System.Globalization.CultureInfo.InvariantCulture)}", null);
-        node.AddLine($"update table: {table.GetValueOrDefault("updatetable", "(unset)")}", null);
+        node.AddLine($"update table: {table.GetValueOrDefault("update", "(unset)")}", null);
         node.AddLine($"retrieve: {(retrieve is null ? "(none)" : Condense(retrieve))}", null);
         return node;
     }
