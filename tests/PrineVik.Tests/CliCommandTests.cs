@@ -152,6 +152,16 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
+    public void Merge3_forced_with_no_output_says_conflicts_remain()
+    {
+        File.WriteAllText(P("clash.sru"), CoreCompareTests.Calc.Replace("return a + b", "return b + a"));
+
+        var (code, output) = Handle("merge3", P("new.sru"), P("old.sru"), P("clash.sru"), "--force-partial");
+        Assert.Equal(3, code);
+        Assert.EndsWith("Conflicts remain (no output file requested).\n", output);
+    }
+
+    [Fact]
     public void Report_script_shows_the_one_function_named_by_node()
     {
         var (code, output) = Handle("report", "script", P("old.sru"), P("new.sru"), "--node", "function:of_add(integer,integer)", "--report-format", "csv");
@@ -185,6 +195,15 @@ public sealed class CliCommandTests : IDisposable
     }
 
     [Fact]
+    public void Parse_overview_names_the_update_table_of_a_DataWindow()
+    {
+        File.WriteAllText(P("d_emp.srd"), "$PBExportHeader$d_emp.srd\r\nrelease 12.5;\r\ntable(column=(type=long name=emp_id dbname=\"employee.emp_id\" )\r\n"
+            + " retrieve=\"SELECT emp_id FROM employee\" update=\"employee\" updatewhere=1 updatekeyinplace=no )\r\n");
+
+        Assert.Contains("update table: employee\n", Handle("parse", P("d_emp.srd"), "--lines").Out);
+    }
+
+    [Fact]
     public void Tokens_dumps_a_file_and_a_single_line_in_a_named_language()
     {
         var (code, output) = Handle("tokens", P("old.sru"));
@@ -193,5 +212,12 @@ public sealed class CliCommandTests : IDisposable
 
         var line = Json(Handle("tokens", "--line", "return \"a\"", "--lang", "powerscript", "--format", "json").Out);
         Assert.Equal(["Keyword", "Whitespace", "String"], line.GetProperty("lines")[0].GetProperty("tokens").EnumerateArray().Select(t => t.GetProperty("class").GetString()));
+    }
+
+    [Fact]
+    public void Tokens_keeps_the_text_of_a_line()
+    {
+        var line = Json(Handle("tokens", "--line", "hello world", "--lang", "text", "--format", "json").Out);
+        Assert.Equal(["hello", " ", "world"], line.GetProperty("lines")[0].GetProperty("tokens").EnumerateArray().Select(t => t.GetProperty("text").GetString()));
     }
 }

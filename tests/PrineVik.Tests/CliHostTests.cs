@@ -32,4 +32,13 @@ public sealed class CliHostTests : IDisposable
         Assert.Contains("prinevik-ci: Unknown command 'merge3'.", err);
         Assert.Contains("hint: 'merge3' is in prinevik-cli", err);
     }
+
+    [Fact]
+    public void Unknown_options_are_named_in_the_order_they_were_supplied()
+    {
+        var (code, _, err) = Ci.Run(_dir, "info", Ci.Library("x").Write(Path.Combine(_dir, "lib.pbl")), "--zeta", "1", "--alpha", "2");
+
+        Assert.Equal(2, code);
+        Assert.Contains("Unknown options for 'info': --zeta, --alpha", err);
+    }
 }

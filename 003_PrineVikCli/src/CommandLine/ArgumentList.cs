@@ -25,9 +25,8 @@ public sealed class ArgumentList
 
     public IReadOnlyList<string> Positional => _positional;
 
-    /// <summary>Every option name that appeared on the command line, de-duplicated without regard to case.</summary>
-    public IReadOnlyList<string> SuppliedOptionNames =>
-        [.. _options.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase)];
+    /// <summary>Every option name that appeared on the command line, de-duplicated without regard to case, in the order supplied.</summary>
+    public IReadOnlyList<string> SuppliedOptionNames => [.. _options.Keys];
 
     /// <summary>
     /// Parses <paramref name="args"/>. An option whose name is in <paramref name="flagNames"/> takes no value;

@@ -135,7 +135,9 @@ public static class MergeCommands
             // There are two reasons for not writing: conflicts this merge could not resolve, or
             // conflict markers already present in an input.
             output.Line(result.HasOutput
-                ? (outputPath is null ? "Merged cleanly (no output file requested)." : "Merged result written to " + outputPath + ".")
+                ? (outputPath is not null ? "Merged result written to " + outputPath + "."
+                    : result.Clean ? "Merged cleanly (no output file requested)."
+                    : "Conflicts remain (no output file requested).")
                 : result.UnresolvedConflicts.Count > 0
                     ? "Not written: conflicts remain. Resolve them, or pass --force-partial."
                     : "Not written: the result carries conflict markers an input already had. Remove them, or pass --force-partial.");

@@ -158,10 +158,7 @@ public static class ParseCommands
         var state = TokenizerState.Initial;
         for (var index = 0; index < text.Lines.Count; index++)
         {
-            // Plain Text tokens are dropped from the dump. A line that holds only text still
-            // appears in JSON, with an empty token list.
             var tokens = tokenizer.Tokenize(text.Lines[index], ref state)
-                .Where(t => t.Class != TokenClass.Text)
                 .Select(t => new TokenDto(t.Class.ToString(), t.Start, t.Length, t.Text(text.Lines[index])))
                 .ToList();
             // Line numbers are 1-based for display.
