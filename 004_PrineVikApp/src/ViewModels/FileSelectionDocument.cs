@@ -183,7 +183,7 @@ public sealed class FileSelectionDocument : DocumentViewModel
         }
     }
 
-    /// <summary>Exchanges the two sides.</summary>
+    /// <summary>Exchanges the two sides, and turns each kept rename pair round with them.</summary>
     public void Swap()
     {
         string[] old = [.. Old], @new = [.. New];
@@ -191,6 +191,7 @@ public sealed class FileSelectionDocument : DocumentViewModel
         New.Clear();
         Add(SelectionSide.Old, @new);
         Add(SelectionSide.New, old);
+        _renamedPairs = _renamedPairs.ToDictionary(pair => pair.Value, pair => pair.Key, StringComparer.OrdinalIgnoreCase);
     }
 
     private void Remove()
